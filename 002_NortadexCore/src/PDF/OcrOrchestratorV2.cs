@@ -261,7 +261,7 @@ namespace Nortadex.Core.PDF
             // and only on the four listed variants; InvoiceNumber zones and the binarized or
             // morphological variants are read by Tesseract alone.
             bool runWindowsOcr = (!zoneProfile.HasValue || zoneProfile.Value == ZoneOcrProfile.Calcul
-                || zoneProfile.Value == ZoneOcrProfile.None
+                || zoneProfile.Value == ZoneOcrProfile.Text
                 || zoneProfile.Value == ZoneOcrProfile.Number
                 || zoneProfile.Value == ZoneOcrProfile.Date
                 || zoneProfile.Value == ZoneOcrProfile.TableCell)

@@ -3,12 +3,6 @@ using Tesseract;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 using Microsoft.Extensions.Logging;
-using Nortadex.Core.Pdf.Ocr;
-using Nortadex.Core.Pdf.Ocr.Preprocessing;
-using Nortadex.Core.Pdf.Ocr.Preprocessing.Filters;
-using Nortadex.Core.PDF.Ocr;
-using Nortadex.Core.PDF.Ocr.Preprocessing;
-using Nortadex.Core.PDF.Ocr.Preprocessing.Analysis;
 using SkiaSharp;
 
 namespace Nortadex.Core.PDF;
@@ -349,7 +343,7 @@ public class OcrProcessor : IDisposable
         {
             using var skBitmap = PDFtoImage.Conversion.ToImage(
                 pdfBytes,
-                index: pageNumber - 1,
+                page: pageNumber - 1,
                 options: new PDFtoImage.RenderOptions(Dpi: RenderDpi));
 
             using var image = SKImage.FromBitmap(skBitmap);
@@ -390,7 +384,7 @@ public class OcrProcessor : IDisposable
             var pdfBytes = Convert.ToBase64String(File.ReadAllBytes(pdfPath));
             using var fullBitmap = PDFtoImage.Conversion.ToImage(
                 pdfBytes,
-                index: pageNumber - 1,
+                page: pageNumber - 1,
                 options: new PDFtoImage.RenderOptions(Dpi: 300));
 
             // The pixel crop is clamped to the bitmap and is at least 1×1, so a zone at or beyond
@@ -435,7 +429,7 @@ public class OcrProcessor : IDisposable
         {
             var pdfBytes = Convert.ToBase64String(File.ReadAllBytes(pdfPath));
             using var fullBitmap = PDFtoImage.Conversion.ToImage(
-                pdfBytes, index: pageNumber - 1,
+                pdfBytes, page: pageNumber - 1,
                 options: new PDFtoImage.RenderOptions(Dpi: 300));
 
             int cx = Math.Max(0, (int)(x * fullBitmap.Width));
@@ -608,7 +602,7 @@ public class OcrProcessor : IDisposable
             var pdfBytes = Convert.ToBase64String(File.ReadAllBytes(pdfPath));
             using var fullBitmap = PDFtoImage.Conversion.ToImage(
                 pdfBytes,
-                index: pageNumber - 1,
+                page: pageNumber - 1,
                 options: new PDFtoImage.RenderOptions(Dpi: 300));
 
             int cropX = Math.Max(0, (int)(x * fullBitmap.Width));

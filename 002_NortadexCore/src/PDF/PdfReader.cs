@@ -2,6 +2,7 @@ using Microsoft.Extensions.Logging;
 using Nortadex.Core.Models;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
+using PdfDocument = UglyToad.PdfPig.PdfDocument;
 
 namespace Nortadex.Core.PDF;
 

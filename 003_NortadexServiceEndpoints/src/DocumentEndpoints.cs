@@ -40,6 +40,7 @@ public static class DocumentEndpoints
             {
                 doc.Id,
                 doc.FileName,
+                doc.StoredPath,
                 doc.FileSizeBytes,
                 doc.PageCount,
                 doc.ImportedAt,
@@ -208,18 +209,18 @@ public static class DocumentEndpoints
             var zoneProfile = (profile ?? "text").ToLowerInvariant() switch
             {
                 "number" => ZoneOcrProfile.Number,
-                "calcul" => ZoneOcrProfile.Amount,
+                "calcul" => ZoneOcrProfile.Calcul,
                 "date" => ZoneOcrProfile.Date,
-                "invoice" => ZoneOcrProfile.Invoice,
+                "invoice" => ZoneOcrProfile.InvoiceNumber,
                 _ => ZoneOcrProfile.Text,
             };
 
             var fieldType = zoneProfile switch
             {
-                ZoneOcrProfile.Number => FieldType.Number,
+                ZoneOcrProfile.Number => FieldType.Amount,
                 ZoneOcrProfile.Date => FieldType.Date,
-                ZoneOcrProfile.Invoice => FieldType.Invoice,
-                _ => FieldType.Text,
+                ZoneOcrProfile.InvoiceNumber => FieldType.InvoiceNumber,
+                _ => FieldType.FreeText,
             };
 
             string text;
@@ -259,7 +260,7 @@ public static class DocumentEndpoints
             }
 
             // 3) For calcul zones, keep only the actual amount line(s).
-            if (zoneProfile == ZoneOcrProfile.Amount && !string.IsNullOrWhiteSpace(text))
+            if (zoneProfile == ZoneOcrProfile.Calcul && !string.IsNullOrWhiteSpace(text))
             {
                 var amountLines = AmountLineFilter.KeepAmountLines(text);
                 if (!string.IsNullOrWhiteSpace(amountLines))
@@ -268,7 +269,7 @@ public static class DocumentEndpoints
 
             // 4) Apply normalization if the field type is not Text
             var normalized = false;
-            if (!string.IsNullOrWhiteSpace(text) && fieldType != FieldType.Text)
+            if (!string.IsNullOrWhiteSpace(text) && fieldType != FieldType.FreeText)
             {
                 text = FieldNormalizationService.Normalize(text, fieldType);
                 normalized = true;

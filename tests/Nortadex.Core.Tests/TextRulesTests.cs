@@ -121,3 +121,29 @@ public class TextRulesTests
     public void FieldNormalizationService_gives_canonical_text(string raw, FieldType type, string expected)
         => Assert.Equal(expected.Replace(" ", type == FieldType.Iban ? "" : " "), FieldNormalizationService.Normalize(raw, type));
 }
+
+public class FieldExtractorTests
+{
+    [Fact]
+    public void Finds_each_kind_once_with_its_box_from_its_words()
+    {
+        var line = "Facture n° FA-2024-017 du 05.03.24 IBAN FR76 3000 6000 0112 3456 7890 189 Total (1 234,56) EUR";
+        var words = line.Split(' ').Select((t, i) => new WordPosition
+        {
+            Text = t,
+            BoundingBox = new BoundingBox { X = i * 0.05, Y = 0.5, Width = 0.04, Height = 0.02 },
+        }).ToList();
+
+        var fields = FieldExtractor.Extract("d", 2, words);
+
+        Assert.Equal(
+            ["Iban:FR7630006000011234567890189", "Date:05/03/2024", "Amount:-1234.56", "InvoiceNumber:FA-2024-017"],
+            fields.Select(f => $"{f.Type}:{f.NormalizedValue}"));
+        var amount = fields.Single(f => f.Type == FieldType.Amount);
+        Assert.Equal("(1 234,56) EUR", amount.RawValue);
+        Assert.Equal(14 * 0.05, amount.BoundingBox.X, 6);
+        Assert.Equal(2 * 0.05 + 0.04, amount.BoundingBox.Width, 6);
+        Assert.Contains("Total", amount.Context);
+        Assert.All(fields, f => Assert.Equal(2, f.PageNumber));
+    }
+}

@@ -264,8 +264,9 @@ public static class ImagePreprocessingPipeline
     {
         float c = contrast;
         // Offset that keeps mid-gray fixed under the contrast gain, plus the brightness shift:
-        // contrast 1.4 and offset -10 give (1-1.4)/2*255-10 = -61.
-        float b = (1f - c) / 2f * 255f + brightnessOffset;
+        // contrast 1.4 and offset -10 give (1-1.4)/2*255-10 = -61. Skia reads the offset column
+        // in 0..1, so the level is divided by 255.
+        float b = ((1f - c) / 2f * 255f + brightnessOffset) / 255f;
         // Luma weights; the same weighted sum goes into all three channels, so the output is gray
         // and Red alone can stand for intensity later.
         float r = 0.299f, g = 0.587f, blue = 0.114f;

@@ -659,8 +659,9 @@ public class OcrProcessor : IDisposable
             {
                 var contrastFactor = 1.3f;
                 // The offset keeps mid-grey in place while the contrast is stretched. With a
-                // factor of 1.3 it is −38.25, so 127.5 maps to 127.5.
-                var contrastOffset = (1f - contrastFactor) / 2f * 255f;
+                // factor of 1.3 it is −38.25 of 255, so 127.5 maps to 127.5; Skia reads the
+                // offset column in 0..1, hence −0.15.
+                var contrastOffset = (1f - contrastFactor) / 2f;
                 using var paint = new SKPaint
                 {
                     ColorFilter = SKColorFilter.CreateColorMatrix(new float[]

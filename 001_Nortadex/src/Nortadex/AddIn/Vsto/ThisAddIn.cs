@@ -456,8 +456,8 @@ public sealed partial class ThisAddIn
             Id            = Guid.NewGuid().ToString("N"),
             WorkbookId    = Application.ActiveWorkbook?.FullName ?? "unknown",
             SheetName     = (Application.ActiveSheet as Excel.Worksheet)?.Name ?? "Sheet1",
-            CellAddress   = cell.get_Address(Type.Missing, Type.Missing,
-                                Excel.XlReferenceStyle.xlA1),
+            CellAddress   = cell[Type.Missing, Type.Missing,
+                                Excel.XlReferenceStyle.xlA1],
             CellValue     = value,
             DocumentId    = _pendingInsert.DocumentId,
             DocumentName  = _pendingInsert.DocumentName,
@@ -545,8 +545,8 @@ public sealed partial class ThisAddIn
             Id           = Guid.NewGuid().ToString("N"),
             WorkbookId   = Application.ActiveWorkbook?.FullName ?? "unknown",
             SheetName    = (Application.ActiveSheet as Excel.Worksheet)?.Name ?? "Sheet1",
-            CellAddress  = cell.get_Address(Type.Missing, Type.Missing,
-                               Excel.XlReferenceStyle.xlA1),
+            CellAddress  = cell[Type.Missing, Type.Missing,
+                               Excel.XlReferenceStyle.xlA1],
             CellValue    = text,
             DocumentId   = docId,
             DocumentName = docName,
@@ -568,7 +568,7 @@ public sealed partial class ThisAddIn
         if (Application.ActiveCell is not Excel.Range topLeft) return;
         // The table data starts one column to the right of the marker cell. So the cleared width
         // is cols + 1, which covers both the marker and the data.
-        try { topLeft.Resize[rows, cols + 1].Clear(); }
+        try { topLeft.get_Resize(rows, cols + 1).Clear(); }
         catch { }
     }
 
@@ -624,15 +624,15 @@ public sealed partial class ThisAddIn
             // The text format must be set before the values are written. Once a value is written,
             // Excel has already parsed it as a formula.
             foreach (var (r, c) in riskyEq)
-                try { topLeft.Offset[r, c + 1].NumberFormat = "@"; } catch { }
+                try { topLeft.get_Offset(r, c + 1).NumberFormat = "@"; } catch { }
             // One array write is a single COM call. If it fails, the fallback writes cell by cell
             // and skips any cell that fails on its own.
-            try { topLeft.Offset[0, 1].Resize[rows, cols].Value2 = values; }
+            try { topLeft.get_Offset(0, 1).get_Resize(rows, cols).Value2 = values; }
             catch (System.Runtime.InteropServices.COMException)
             {
                 for (int r = 0; r < rows; r++)
                 for (int c = 0; c < cols; c++)
-                    try { topLeft.Offset[r, c + 1].Value2 = values[r, c]; } catch { }
+                    try { topLeft.get_Offset(r, c + 1).Value2 = values[r, c]; } catch { }
             }
             swValues.Stop();
             AddinLogger.Log($"[PERF] ExcelWrite STEP | values={swValues.ElapsedMilliseconds}ms");
@@ -655,7 +655,7 @@ public sealed partial class ThisAddIn
         {
             // This is the bottom-right cell of the data block, including the one-column shift. For
             // a 3×4 grid it is Offset[2, 4].
-            var lastRow = topLeft.Offset[rows - 1, cols];
+            var lastRow = topLeft.get_Offset(rows - 1, cols);
             // Selecting the range fires OnSheetSelectionChange synchronously. The flag stops that
             // handler from clearing the table overlay while the new link does not exist yet. The
             // finally block makes sure the flag is always reset.
@@ -674,7 +674,7 @@ public sealed partial class ThisAddIn
                 Id           = Guid.NewGuid().ToString("N"),
                 WorkbookId   = Application.ActiveWorkbook?.FullName ?? "unknown",
                 SheetName    = (Application.ActiveSheet as Excel.Worksheet)?.Name ?? "Sheet1",
-                CellAddress  = topLeft.get_Address(Type.Missing, Type.Missing, Excel.XlReferenceStyle.xlA1),
+                CellAddress  = topLeft[Type.Missing, Type.Missing, Excel.XlReferenceStyle.xlA1],
                 CellValue    = "⚙ Tableau",
                 DocumentId   = docId, DocumentName = docName ?? string.Empty,
                 PageNumber   = pageNumber, FieldType   = "TableZone",
@@ -1185,8 +1185,8 @@ public sealed partial class ThisAddIn
         try
         {
         var sheetName = (Application.ActiveSheet as Excel.Worksheet)?.Name;
-        var address   = Application.ActiveCell?.get_Address(Type.Missing, Type.Missing,
-                            Excel.XlReferenceStyle.xlA1);
+        var address   = Application.ActiveCell?[Type.Missing, Type.Missing,
+                            Excel.XlReferenceStyle.xlA1];
 
         _activeCellLink = sheetName != null && address != null
             ? GetLinkStore()?.GetLink(sheetName, address)
@@ -1301,7 +1301,7 @@ public sealed partial class ThisAddIn
         try
         {
             if (Application.ActiveCell is Excel.Range cell)
-                cell.Offset[rows, 0].Select();
+                cell.get_Offset(rows, 0).Select();
         }
         catch { }
     }
@@ -1350,6 +1350,57 @@ public sealed partial class ThisAddIn
     {
         Startup  += new EventHandler(ThisAddIn_Startup);
         Shutdown += new EventHandler(ThisAddIn_Shutdown);
+    }
+
+    private void ThisAddIn_Startup(object sender, EventArgs e)
+    {
+        Instance = this;
+        _api = new LocalApiClient();
+        ErrorHandler.RegisterGlobalHandlers();
+
+        Application.WorkbookOpen         += OnWorkbookOpen;
+        Application.WindowActivate       += OnWindowActivate;
+        Application.WorkbookBeforeClose  += OnWorkbookBeforeClose;
+        Application.SheetSelectionChange += OnSheetSelectionChange;
+
+        // The window and workbook already open raised none of those events: they get here what
+        // the events give later ones. EnsureServiceStartedAsync initializes the pane.
+        var wb = Application.ActiveWorkbook;
+        var window = Application.ActiveWindow;
+        if (wb != null && window != null)
+        {
+            var ctx = CreatePaneForWindow(wb, window);
+            if (ctx != null)
+            {
+                _mainPane = ctx.MainPane;
+                _taskPane = ctx.TaskPane;
+            }
+            _ = RestoreEmbeddedPdfsAsync(wb, _mainPane);
+            RestoreReviewColors();
+        }
+
+        _ = RunStartupChecksAsync();
+    }
+
+    /// <summary>Starts the service if needed, then runs the startup diagnostics and the silent update check.</summary>
+    private async Task RunStartupChecksAsync()
+    {
+        try
+        {
+            await EnsureServiceStartedAsync();
+            await EnvironmentDiagnosticsService.RunAsync(_api);
+            await RunUpdateCheckAsync(silent: true);
+        }
+        catch (Exception ex) { AddinLogger.LogException("RunStartupChecksAsync", ex); }
+    }
+
+    private void ThisAddIn_Shutdown(object sender, EventArgs e)
+    {
+        Application.WorkbookOpen         -= OnWorkbookOpen;
+        Application.WindowActivate       -= OnWindowActivate;
+        Application.WorkbookBeforeClose  -= OnWorkbookBeforeClose;
+        Application.SheetSelectionChange -= OnSheetSelectionChange;
+        _api?.Dispose();
     }
 
     public static ThisAddIn Instance { get; private set; }

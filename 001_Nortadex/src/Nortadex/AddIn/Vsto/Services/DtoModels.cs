@@ -7,7 +7,9 @@ namespace Nortadex.AddIn.Vsto.Services
     {
         public string Service { get; set; }
         public string Version { get; set; }
+        [JsonProperty("running")]
         public bool Healthy { get; set; }
+        [JsonProperty("pendingImports")]
         public int PendingJobs { get; set; }
     }
 
@@ -90,8 +92,11 @@ namespace Nortadex.AddIn.Vsto.Services
     public class ExtractTableResultDto
     {
         public string[][] Grid { get; set; }
+        [JsonProperty("rows")]
         public int RowCount { get; set; }
+        [JsonProperty("cols")]
         public int ColCount { get; set; }
+        [JsonProperty("columnBoundaries")]
         public double[] ColBoundaries { get; set; }
     }
 

@@ -6,9 +6,6 @@ using System.Threading.Tasks;
 
 namespace Nortadex.AddIn.Vsto.Services
 {
-    /// <summary>Severity level of a single diagnostic check.</summary>
-    public enum DiagSeverity { Info, Warning, Error }
-
     /// <summary>Result of a single environment check.</summary>
     public class DiagnosticCheckResult
     {

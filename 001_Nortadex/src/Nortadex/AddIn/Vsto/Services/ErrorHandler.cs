@@ -5,14 +5,6 @@ using System.Threading.Tasks;
 
 namespace Nortadex.AddIn.Vsto.Services
 {
-    public enum ErrorLayer
-    {
-        UI,           // Erreur UI (WPF binding, events)
-        AddIn,        // Erreur VSTO/Excel interop
-        API,          // Erreur HTTP/réseau
-        JavaScript,   // Erreur pont JS ↔ C#
-    }
-
     public class AppError
     {
         public string    UserMessage   { get; set; }

@@ -1211,7 +1211,7 @@ namespace Nortadex.AddIn.Vsto.TaskPane
             if (ViewModel.PreviewDocumentId != link.DocumentId || ViewModel.Pages.Count == 0)
             {
                 _docLinks = new CellLinkDto[0];
-                await ViewModel.LoadPreviewAsync(doc, startPage: 1);
+                await ViewModel.LoadPreviewAsync(doc, scrollToPage: 1);
             }
 
             _docLinks = ThisAddIn.Instance?.GetLinksForDocument(link.DocumentId) ?? new CellLinkDto[0];

@@ -110,6 +110,7 @@ public class TextRulesTests
     [InlineData("-168,52", FieldType.Amount, "-168.52")]
     [InlineData("(1 000,00)", FieldType.Amount, "-1000.00")]
     [InlineData("12.345", FieldType.Amount, "12345")]
+    [InlineData("12/04/2024 450,00", FieldType.Amount, "450.00")]
     [InlineData("25.03.2024", FieldType.Date, "25/03/2024")]
     [InlineData("le 5-3-24", FieldType.Date, "05/03/2024")]
     [InlineData("2024-03-25", FieldType.Date, "25/03/2024")]

@@ -11,10 +11,10 @@ namespace Nortadex.Core.Extraction;
 /// </summary>
 public static class FieldNormalizationService
 {
-    // An optional sign or opening parenthesis, then digits with spaces, dots, commas or
-    // apostrophes between them.
+    // An optional sign or opening parenthesis, then either thousands in groups of three (split by
+    // a space, dot, comma or apostrophe) with optional decimals, or digits with dots or commas.
     private static readonly Regex AmountPattern = new(
-        @"(?<open>\()?\s*(?<sign>[-−])?\s*(?<num>\d(?:[\d \u00A0\u202F.,']*\d)?)\s*(?<close>\))?",
+        @"(?<open>\()?\s*(?<sign>[-−])?\s*(?<num>\d{1,3}(?:[ \u00A0\u202F'.,]\d{3})+(?:[.,]\d{1,2})?(?!\d)|\d+(?:[.,]\d+)*)\s*(?<close>\))?",
         RegexOptions.Compiled);
 
     private static readonly Regex IsoDate = new(@"\b(\d{4})[-/.](\d{1,2})[-/.](\d{1,2})\b", RegexOptions.Compiled);

@@ -59,6 +59,16 @@ public class ServiceTests(ServiceFixture service)
         Assert.Equal("26/03/2024", Str(Assert.Single(dates!), "normalizedValue"));
         var invoices = await Client.GetFromJsonAsync<JsonElement[]>($"/api/search/fields?docId={ServiceFixture.ScanId}&page=1&type=InvoiceNumber");
         Assert.Equal("FA-2024-002", Str(Assert.Single(invoices!), "normalizedValue"));
+
+        // A re-import under the same id, as the add-in does for an embedded PDF, replaces the
+        // page's fields instead of adding them again.
+        var fields = Count("extracted_fields", ServiceFixture.ScanId);
+        var search = "/api/search?q=345&fieldType=Amount";
+        Assert.Equal(1, (await Client.GetFromJsonAsync<JsonElement>(search)).GetProperty("totalMatches").GetInt32());
+        await service.ImportAsync(ServiceFixture.ScannedPdf, "scan.pdf", ServiceFixture.ScanId);
+        Assert.Equal("Completed", Str(await service.WaitCompletedAsync(ServiceFixture.ScanId), "status"));
+        Assert.Equal(fields, Count("extracted_fields", ServiceFixture.ScanId));
+        Assert.Equal(1, (await Client.GetFromJsonAsync<JsonElement>(search)).GetProperty("totalMatches").GetInt32());
     }
 
     [Fact]

@@ -55,7 +55,8 @@ public static class FieldExtractor
                 double left = covered.Min(b => b.X), top = covered.Min(b => b.Y);
                 fields.Add(new ExtractedField
                 {
-                    Id = Guid.NewGuid().ToString(),
+                    // The same page read again gives the same ids, so a re-import replaces its fields.
+                    Id = $"{documentId}:{pageNumber}:{type}:{start}",
                     DocumentId = documentId,
                     PageNumber = pageNumber,
                     Type = type,

@@ -31,6 +31,11 @@ namespace Microsoft.Office.Interop.Excel
         string FullName { get; }
         Sheets Sheets { get; }
         CustomXMLParts CustomXMLParts { get; }
+        Windows Windows { get; }
+    }
+
+    public interface Windows : IEnumerable
+    {
     }
 
     public interface Sheets : IEnumerable

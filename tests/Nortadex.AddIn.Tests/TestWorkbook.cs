@@ -13,6 +13,7 @@ namespace Nortadex.AddIn.Tests
         public string Name => "Classeur1.xlsx";
         public string FullName => "/tmp/Classeur1.xlsx";
         public Excel.Sheets Sheets => null;
+        public Excel.Windows Windows => null;
         public CustomXMLParts CustomXMLParts => Parts;
 
         public sealed class XmlParts : CustomXMLParts

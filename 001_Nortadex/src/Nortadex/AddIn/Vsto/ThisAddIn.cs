@@ -178,7 +178,16 @@ public sealed partial class ThisAddIn
                     break;
             }
         }
-        catch (Exception) { /* les checks silencieux ne doivent jamais crasher le startup */ }
+        catch (Exception ex)
+        {
+            // les checks silencieux ne doivent jamais crasher le startup ; un check manuel affiche l'erreur
+            if (!silent)
+                System.Windows.MessageBox.Show(
+                    $"Impossible de vérifier les mises à jour.\n{ex.Message}",
+                    "Nortadex — Mises à jour",
+                    System.Windows.MessageBoxButton.OK,
+                    System.Windows.MessageBoxImage.Warning);
+        }
     }
 
     public async void CheckForUpdatesManuallyAsync()
@@ -209,7 +218,7 @@ public sealed partial class ThisAddIn
         // ── Download with progress form (Task.Run + ShowDialog) ────
         string? installerPath = null;
         Exception? downloadError = null;
-        var progressForm = new TaskPane.UpdateProgressForm(info.Version);
+        using var progressForm = new TaskPane.UpdateProgressForm(info.Version);
 
         var progress = new System.Progress<int>(pct => progressForm.SetProgress(pct));
 
@@ -332,9 +341,11 @@ public sealed partial class ThisAddIn
         try
         {
             var key = TryGetWorkbookKey(wb);
-            // Every pane tied to the closing workbook is removed, matched by the same key that was
-            // stored when the pane was created.
-            var toRemove = _panes.Where(p => p.Value.WorkbookFullName == key).ToList();
+            // Every pane tied to the closing workbook is removed, matched by the key that was
+            // stored when the pane was created or by one of the workbook's windows, since saving
+            // a new workbook changes its key.
+            var hwnds = new HashSet<int>(wb.Windows.Cast<Excel.Window>().Select(w => w.Hwnd));
+            var toRemove = _panes.Where(p => p.Value.WorkbookFullName == key || hwnds.Contains(p.Key)).ToList();
             foreach (var entry in toRemove)
             {
                 try { entry.Value.TaskPane.Dispose(); }
@@ -470,8 +481,9 @@ public sealed partial class ThisAddIn
 
     public void OpenSourceDocument()
     {
-        if (_activeCellLink == null) return;
-        _ = Task.Run(() => OpenSourceDocumentAsync(_activeCellLink));
+        var link = _activeCellLink;
+        if (link == null) return;
+        _ = Task.Run(() => OpenSourceDocumentAsync(link));
     }
 
     private async Task OpenSourceDocumentAsync(CellLinkDto link)
@@ -595,8 +607,10 @@ public sealed partial class ThisAddIn
         {
             var cell = grid[r][c] ?? string.Empty;
             // Numbers are parsed with the invariant culture so that they land as numbers, not
-            // text. A cell like "1,234.5" becomes 1234.5 whatever the user's locale is.
-            if (double.TryParse(cell, System.Globalization.NumberStyles.Any,
+            // text. A cell like "1,234.5" becomes 1234.5 whatever the user's locale is, and a
+            // decimal comma with no dot, as in "1234,56", is read as the decimal mark.
+            if (double.TryParse(System.Text.RegularExpressions.Regex.IsMatch(cell, @"^[^.]*,\d{1,2}$") ? cell.Replace(",", ".") : cell,
+                    System.Globalization.NumberStyles.Any,
                     System.Globalization.CultureInfo.InvariantCulture, out var num))
                 values[r, c] = num;
             else
@@ -805,7 +819,7 @@ public sealed partial class ThisAddIn
 
             if (ValuesMatch(pdfDisplay, cellDisplay))
             {
-                ValidateActiveCell();
+                ValidateActiveCell(link);
                 System.Windows.MessageBox.Show(
                     "✓ Correspondance confirmée — cellule marquée Validé.",
                     "Nortadex — Vérification",
@@ -821,7 +835,7 @@ public sealed partial class ThisAddIn
                         System.Windows.MessageBoxImage.Warning)
                     == System.Windows.MessageBoxResult.Yes)
                 {
-                    FlagActiveCell();
+                    FlagActiveCell(link);
                 }
             }
         });
@@ -1025,25 +1039,27 @@ public sealed partial class ThisAddIn
     
     public ExtractionMode GetExtractionMode() => _extractionMode;
     
-    /// <summary>Appelé par "✓ Validé" ou "Vérifier la cellule" après Vérifier.</summary>
-    public void ValidateActiveCell()
+    /// <summary>Appelé par "✓ Validé" ou "Vérifier la cellule" après Vérifier, avec le lien vérifié.</summary>
+    public void ValidateActiveCell(CellLinkDto link = null)
     {
-        if (_activeCellLink == null) return;
-        _activeCellLink.ReviewStatus = "Verified";
-        GetLinkStore()?.SaveLink(_activeCellLink);
-        var cell = FindLinkedCell(_activeCellLink);
+        link ??= _activeCellLink;
+        if (link == null) return;
+        link.ReviewStatus = "Verified";
+        GetLinkStore()?.SaveLink(link);
+        var cell = FindLinkedCell(link);
         if (cell != null) ApplyCellStyle(cell, XlRgb(198, 239, 206), XlRgb(0, 97, 0));
         _mainPane?.RefreshZones();
         _ribbon?.RefreshOpenSourceButton();
     }
 
-    /// <summary>Appelé par "⚠ Anomalie" ou "Vérifier la cellule" après Vérifier.</summary>
-    public void FlagActiveCell()
+    /// <summary>Appelé par "⚠ Anomalie" ou "Vérifier la cellule" après Vérifier, avec le lien vérifié.</summary>
+    public void FlagActiveCell(CellLinkDto link = null)
     {
-        if (_activeCellLink == null) return;
-        _activeCellLink.ReviewStatus = "ToReview";
-        GetLinkStore()?.SaveLink(_activeCellLink);
-        var cell = FindLinkedCell(_activeCellLink);
+        link ??= _activeCellLink;
+        if (link == null) return;
+        link.ReviewStatus = "ToReview";
+        GetLinkStore()?.SaveLink(link);
+        var cell = FindLinkedCell(link);
         if (cell != null) ApplyCellStyle(cell, XlRgb(255, 199, 206), XlRgb(156, 0, 6));
         _mainPane?.RefreshZones();
         _ribbon?.RefreshOpenSourceButton();

@@ -44,9 +44,9 @@ namespace Nortadex.AddIn.Vsto.Services
             AddinLogger.Info("DiagnosticsExporter: export start");
 
             var timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
-            // The folder name carries the timestamp to the second, so two exports in the same
-            // second share one work folder and one ZIP path.
-            var workDir = Path.Combine(Path.GetTempPath(), $"nortadex_diag_{timestamp}");
+            // The folder name carries the timestamp to the second and a short unique suffix, so two
+            // exports in the same second never share one work folder or one ZIP path.
+            var workDir = Path.Combine(Path.GetTempPath(), $"nortadex_diag_{timestamp}_{Guid.NewGuid().ToString("N").Substring(0, 8)}");
             Directory.CreateDirectory(workDir);
 
             try
@@ -77,7 +77,7 @@ namespace Nortadex.AddIn.Vsto.Services
                 // 5. Compresser en ZIP
                 var zipPath = workDir + ".zip";
                 // CreateFromDirectory throws if the target file already exists, so a ZIP left over
-                // from an earlier export in the same second is removed first.
+                // at the same path is removed first.
                 if (File.Exists(zipPath)) File.Delete(zipPath);
 
                 // The ZIP sits beside the work folder, not inside it, so the archive never tries

@@ -14,6 +14,8 @@ namespace Nortadex.AddIn.Vsto.Services
     public class LocalApiClient : IDisposable
     {
         private readonly HttpClient _http;
+        // Imports are bounded by their own five minute token, not by the 30 second Timeout of _http.
+        private readonly HttpClient _importHttp;
 
         public const string BaseUrl = "http://127.0.0.1:5150";
 
@@ -25,6 +27,8 @@ namespace Nortadex.AddIn.Vsto.Services
                 Timeout = TimeSpan.FromSeconds(30)
             };
             _http.DefaultRequestHeaders.Add("X-Client", "Nortadex-AddIn/1.0");
+            _importHttp = new HttpClient { BaseAddress = new Uri(BaseUrl), Timeout = System.Threading.Timeout.InfiniteTimeSpan };
+            _importHttp.DefaultRequestHeaders.Add("X-Client", "Nortadex-AddIn/1.0");
         }
 
         public async Task<bool> IsServiceAliveAsync()
@@ -94,7 +98,7 @@ namespace Nortadex.AddIn.Vsto.Services
                     content.Add(new StringContent(targetDocId), "targetDocId");
                 using (CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromMinutes(5)))
                 {
-                    HttpResponseMessage response = await _http.PostAsync("/api/documents/import", content, cts.Token);
+                    HttpResponseMessage response = await _importHttp.PostAsync("/api/documents/import", content, cts.Token);
                     if (!response.IsSuccessStatusCode)
                         return null;
                     return JsonConvert.DeserializeObject<ImportResponseDto>(await response.Content.ReadAsStringAsync());
@@ -168,7 +172,7 @@ namespace Nortadex.AddIn.Vsto.Services
                     content.Add(streamContent, "file", fileName);
                     using (CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromMinutes(5)))
                     {
-                        HttpResponseMessage response = await _http.PostAsync("/api/documents/import", content, cts.Token);
+                        HttpResponseMessage response = await _importHttp.PostAsync("/api/documents/import", content, cts.Token);
                         if (!response.IsSuccessStatusCode)
                             return null;
                         return JsonConvert.DeserializeObject<ImportResponseDto>(await response.Content.ReadAsStringAsync());
@@ -298,6 +302,6 @@ namespace Nortadex.AddIn.Vsto.Services
         }
 
 
-        public void Dispose() => _http.Dispose();
+        public void Dispose() { _http.Dispose(); _importHttp.Dispose(); }
     }
 }

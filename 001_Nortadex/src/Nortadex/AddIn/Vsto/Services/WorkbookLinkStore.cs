@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Xml;
 using Excel = Microsoft.Office.Interop.Excel;
 using Office = Microsoft.Office.Core;
@@ -207,9 +208,9 @@ namespace Nortadex.AddIn.Vsto.Services
                 var nsMgr = new XmlNamespaceManager(doc.NameTable);
                 nsMgr.AddNamespace("a", XmlNamespace);
 
-                // SelectNodes returns a snapshot taken before the loop, so removing nodes inside
-                // the loop does not skip matches.
-                var nodes = doc.SelectNodes($"//a:Link[@documentId={XPathLiteral(documentId)}]", nsMgr)!;
+                // SelectNodes is evaluated lazily, so the matches are copied into a list before the
+                // loop; removing nodes inside the loop then does not skip matches.
+                var nodes = new List<XmlNode>(doc.SelectNodes($"//a:Link[@documentId={XPathLiteral(documentId)}]", nsMgr)!.Cast<XmlNode>());
                 int count = 0;
                 foreach (XmlNode node in nodes)
                 {

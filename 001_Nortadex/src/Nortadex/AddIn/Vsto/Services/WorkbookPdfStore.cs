@@ -22,14 +22,15 @@ namespace Nortadex.AddIn.Vsto.Services
         {
             try
             {
-                // Any existing PDF for this docId is deleted first, so each docId keeps at most
-                // one part.
-                RemovePdf(wb, docId);
+                // Any existing PDF for this docId is deleted once the new part is written, so each
+                // docId keeps at most one part and a failed write keeps the old one.
+                var old = FindPdfPart(wb, docId);
                 string b64 = Convert.ToBase64String(pdfBytes);
                 // Single quotes are not escaped by XmlEscape, which is fine because every
                 // attribute here uses double quotes.
                 string xml = $"<NortadexPdf xmlns=\"{PdfNamespace}\" docId=\"{XmlEscape(docId)}\" name=\"{XmlEscape(name)}\"><Data>{b64}</Data></NortadexPdf>";
                 wb.CustomXMLParts.Add(xml);
+                old?.Delete();
 
                 // Diag : vérifier que la part est bien re-lisible immédiatement
                 var back = FindPdfPart(wb, docId);

@@ -457,6 +457,8 @@ namespace Nortadex.AddIn.Vsto.TaskPane
             // Table mode with column overlay on this canvas → no selection rect
             if (_extractionMode == ExtractionMode.Tableau && _tableColBoundaries.Count > 0 && canvas == _tableCanvas)
             {
+                // A size left from an earlier drag would make a click read as a new zone.
+                if (_selRect != null) { _selRect.Width = 0; _selRect.Height = 0; }
                 return;
             }
 
@@ -937,11 +939,11 @@ namespace Nortadex.AddIn.Vsto.TaskPane
             {
                 if (_multiPageProfile == "table")
                 {
-                    ThisAddIn.Instance?.MoveActiveCellDown(_multiPageTableRowCount);
                     var tableResult = await ViewModel.ExtractTableAsync(
                         page, zone.X, zone.Y, zone.Width, zone.Height);
                     if (tableResult?.Grid != null && tableResult.Grid.Length > 0)
                     {
+                        ThisAddIn.Instance?.MoveActiveCellDown(_multiPageTableRowCount);
                         ThisAddIn.Instance?.InsertTableIntoExcel(
                             tableResult.Grid,
                             ViewModel.PreviewDocumentId, page,
@@ -986,10 +988,10 @@ namespace Nortadex.AddIn.Vsto.TaskPane
             {
                 if (_multiPageProfile == "table")
                 {
-                    ThisAddIn.Instance?.MoveActiveCellDown(_multiPageTableRowCount);
                     var tableResult = await ViewModel.ExtractTableAsync(
                         page, zone.X, zone.Y, zone.Width, zone.Height);
                     if (tableResult?.Grid == null || tableResult.Grid.Length == 0) break;
+                    ThisAddIn.Instance?.MoveActiveCellDown(_multiPageTableRowCount);
                     ThisAddIn.Instance?.InsertTableIntoExcel(
                         tableResult.Grid,
                         ViewModel.PreviewDocumentId, page,
@@ -1099,8 +1101,8 @@ namespace Nortadex.AddIn.Vsto.TaskPane
         }
 
         /// <summary>
-        /// Also drops table mode state. The strip elements are not removed here, but the next
-        /// DrawTableColumnOverlay or ClearTableColumnOverlay works through _tableOverlayElems.
+        /// Also drops table mode state, after removing its strips, badges and preview line from
+        /// the table canvas.
         /// </summary>
         private void ClearActiveOverlay()
         {
@@ -1111,6 +1113,7 @@ namespace Nortadex.AddIn.Vsto.TaskPane
             ViewModel.ExtractedZoneText = string.Empty;
 
             // Clear table mode state
+            ClearTableColumnOverlay();
             _tableCanvas = null;
             _tableColBoundaries = new List<double>();
 
@@ -1123,6 +1126,7 @@ namespace Nortadex.AddIn.Vsto.TaskPane
             // Posted asynchronously because this can be called from outside the UI thread.
             _ = Dispatcher.InvokeAsync(() =>
             {
+                ClearTableColumnOverlay();
                 _tableCanvas = null;
                 _tableColBoundaries = new List<double>();
             });
@@ -1396,8 +1400,9 @@ namespace Nortadex.AddIn.Vsto.TaskPane
                 .Replace("\u00A0", " ").Replace("\u202F", " ")
                 .Replace("€", " ").Replace("$", " ").Replace("£", " ");
 
-            // Drop a stray "6" right after a decimal amount
-            cleaned = Regex.Replace(cleaned, @"(?<=\d[.,]\d{1,2})\s*6(?!\d)", " ");
+            // Drop a stray "6" right after an amount with two decimals, so a second decimal digit 6
+            // ("12,36") is kept
+            cleaned = Regex.Replace(cleaned, @"(?<=\d[.,]\d{2})\s*6(?!\d)", " ");
             // Accounting negatives: (123,45) → -123,45
             cleaned = Regex.Replace(cleaned, @"\((\d[\d ]*(?:[.,]\d{1,2})?)\)", "-$1");
             // Joins a minus sign that is separated from its digits by spaces, so "- 12" is read as
@@ -1586,6 +1591,17 @@ namespace Nortadex.AddIn.Vsto.TaskPane
                 Canvas.GetLeft(_confirmedRect!), Canvas.GetTop(_confirmedRect!),
                 _confirmedRect!.Width, _confirmedRect.Height);
             if (rel == null) return;
+
+            // In table mode a moved or resized table zone keeps being the table zone and is
+            // re-extracted as a table into its anchor cell.
+            if (_extractionMode == ExtractionMode.Tableau && _tableCanvas != null && _tableCanvas == _activeCanvas)
+            {
+                (_tableZoneRelX, _tableZoneRelY, _tableZoneRelW, _tableZoneRelH) = (rel.Value.X, rel.Value.Y, rel.Value.Width, rel.Value.Height);
+                (_tableZoneCanvX, _tableZoneCanvY) = (Canvas.GetLeft(_confirmedRect), Canvas.GetTop(_confirmedRect));
+                (_tableZoneCanvW, _tableZoneCanvH) = (_confirmedRect.Width, _confirmedRect.Height);
+                await ReExtractTableAndUpdate();
+                return;
+            }
 
             string profile = _extractionMode == ExtractionMode.Calcul ? "calcul"
                            : _extractionMode == ExtractionMode.Date ? "date"

@@ -409,9 +409,10 @@ namespace Nortadex.AddIn.Vsto.TaskPane
             RunOnUi(() =>
             {
                 // A successful fetch is taken as proof the service is reachable, even if
-                // CheckServiceConnectionAsync said otherwise earlier.
+                // CheckServiceConnectionAsync said otherwise earlier. A status set while already
+                // connected (the result of an import or embed) is kept.
+                if (!IsServiceConnected) ServiceStatus = "Service connecté";
                 IsServiceConnected = true;
-                ServiceStatus = "Service connecté";
 
                 _allDocuments.Clear();
                 _allDocuments.AddRange(allDocs);
@@ -423,12 +424,22 @@ namespace Nortadex.AddIn.Vsto.TaskPane
 
         public async Task ToggleEmbedAsync(DocumentDto doc)
         {
-            // Removing from the workbook makes no service call. The refresh at the end rebuilds
-            // the list from the service plus what remains embedded.
+            // Before the workbook copy is removed, a service copy deleted after the embed is
+            // restored from the workbook, so the PDF is never lost. The refresh at the end
+            // rebuilds the list from the service plus what remains embedded.
             if (doc.IsEmbedded)
             {
-                ThisAddIn.Instance?.RemovePdfFromWorkbook(doc.Id);
-                RunOnUi(() => ServiceStatus = $"{doc.FileName} retiré du classeur");
+                bool onService = await _api.GetDocumentByIdAsync(doc.Id) != null;
+                var bytes = onService ? null : ThisAddIn.Instance?.GetEmbeddedPdfBytes(doc.Id);
+                if (bytes != null)
+                    onService = await _api.ImportDocumentFromBytesAsync(bytes, doc.FileName, doc.Id) != null;
+                if (onService)
+                {
+                    ThisAddIn.Instance?.RemovePdfFromWorkbook(doc.Id);
+                    RunOnUi(() => ServiceStatus = $"{doc.FileName} retiré du classeur");
+                }
+                else
+                    RunOnUi(() => ServiceStatus = $"{doc.FileName} n'est pas sur le service : il reste dans le classeur.");
             }
             else
             {
@@ -511,7 +522,12 @@ namespace Nortadex.AddIn.Vsto.TaskPane
 
                 // Poll de progression (le busy reste actif pendant que le doc apparaît dans la liste)
                 SetBusy(true, "Traitement en cours...");
-                await PollProgressAsync(response.Id);
+                // A failed processing is neither embedded nor deleted from the service.
+                if (!await PollProgressAsync(response.Id))
+                {
+                    await RefreshDocumentsAsync();
+                    return;
+                }
 
                 // ✅ Service = brouillon temporaire.
                 // Le classeur embarque immédiatement le PDF, puis le service supprime sa copie.
@@ -604,7 +620,7 @@ namespace Nortadex.AddIn.Vsto.TaskPane
             OnPropertyChanged(nameof(PreviewDocumentId));
         }
 
-        private async Task PollProgressAsync(string documentId)
+        private async Task<bool> PollProgressAsync(string documentId)
         {
             // Each poll waits 800 ms before asking, so even an import that is already done costs
             // at least one interval.
@@ -617,7 +633,7 @@ namespace Nortadex.AddIn.Vsto.TaskPane
                 progress = await _api.GetImportProgressAsync(documentId);
                 // A null progress response ends polling at once, with no status message. The
                 // import then continues as if processing had finished.
-                if (progress == null) return;
+                if (progress == null) return true;
 
                 RunOnUi(() =>
                 {
@@ -636,7 +652,9 @@ namespace Nortadex.AddIn.Vsto.TaskPane
                 AddinLogger.Error($"PollProgress({documentId}) Failed: {progress.ErrorMessage}");
                 AddinLogger.Info($"[UI] Import END fail | {progress.ErrorMessage}");
                 RunOnUi(() => ServiceStatus = "L'import du fichier PDF a échoué. Vérifiez que le fichier est valide et que le service est actif.");
+                return false;
             }
+            return true;
         }
 
         /// <summary>Récupère tous les documents du service (null en cas d'erreur).</summary>

@@ -89,11 +89,13 @@ public class BenchmarkTests
             "court.pdf,1,Amount,1.00,0.1,0.2,0.3",
             "coord.pdf,1,Amount,1.00,0.1,abc,0.3,0.4",
             "\"b,c.pdf\",x,Text,\"Dupont, Durand\",0.5,0.6,0.1,0.1,extra",
+            "\"d.pdf\",\"3\",\"Date\",\"25/03/2024\",\"0.1\",\"0.2\",\"0.3\",\"0.4\"",
         ]);
 
         var rows = GroundTruthReader.Read(csv);
 
-        Assert.Equal(["a.pdf", "b,c.pdf"], rows.Select(r => r.FileName));
+        Assert.Equal(["a.pdf", "b,c.pdf", "d.pdf"], rows.Select(r => r.FileName));
+        Assert.Equal((3, "Date", "25/03/2024", 0.4), (rows[2].Page, rows[2].FieldType, rows[2].Expected, rows[2].H));
         Assert.Equal((2, "Amount", "12.50", 0.4), (rows[0].Page, rows[0].FieldType, rows[0].Expected, rows[0].H));
         Assert.Equal((1, "Dupont, Durand"), (rows[1].Page, rows[1].Expected));
         Assert.Throws<FileNotFoundException>(() => GroundTruthReader.Read(Path.Combine(_folder, "none.csv")));

@@ -143,14 +143,17 @@ public class StorageTests
         await _docs.SaveDocumentAsync(Doc("d1", "a.pdf"));
         await _index.IndexPageAsync("d1", "a.pdf", 1, "Total 1234,56 payé");
         await _index.IndexPageAsync("d1", "a.pdf", 2, "Report 1234,56");
+        await _index.IndexPageAsync("d2", "b.pdf", 1, "Solde 1234,56");
         await _docs.SaveFieldsAsync([Field("d1", 1, FieldType.Amount, "1234,56")]);
         var searcher = new MultiDocSearcher(_index, _docs, NullLogger<MultiDocSearcher>.Instance);
 
         var all = await searcher.SearchAsync("1234,56", new SearchOptions());
         var amounts = await searcher.SearchAsync("1234,56", new SearchOptions { FieldType = FieldType.Amount });
         var dates = await searcher.SearchAsync("1234,56", new SearchOptions { FieldType = FieldType.Date });
+        var d2 = await searcher.SearchAsync("1234,56", new SearchOptions { DocumentIds = ["d2"] });
 
-        Assert.Equal(2, all.TotalMatches);
+        Assert.Equal(3, all.TotalMatches);
+        Assert.Equal("d2", Assert.Single(d2.Results).DocumentId);
         Assert.Equal(1, Assert.Single(amounts.Results).PageNumber);
         Assert.NotNull(amounts.Results[0].MatchedField);
         Assert.Empty(dates.Results);

@@ -37,11 +37,11 @@ public class TextRulesTests
     [Fact]
     public void AmountLineFilter_keeps_amount_lines_with_their_sign()
     {
-        var text = "Montant 1 234,56\nTotal TTC 12,50\n(168,52)\n-45,00\nLe client paie\n1234,56\nRef 12";
+        var text = "Montant 1 234,56\nTotal TTC 12,50\n(168,52)\n-45,00\nLe client paie\n1234,56\nRef 12\nRemise -12,50";
 
-        Assert.Equal("1 234,56\n-168,52\n-45,00", AmountLineFilter.KeepAmountLines(text));
-        Assert.Equal(3, AmountLineFilter.CountAmountLines(text));
-        Assert.Equal(3.0 / 7, AmountLineFilter.AmountLineRatio(text), 6);
+        Assert.Equal("1 234,56\n-168,52\n-45,00\n-12,50", AmountLineFilter.KeepAmountLines(text));
+        Assert.Equal(4, AmountLineFilter.CountAmountLines(text));
+        Assert.Equal(4.0 / 8, AmountLineFilter.AmountLineRatio(text), 6);
         Assert.Equal(0, AmountLineFilter.CountAmountLines("pas de montant"));
     }
 
@@ -50,14 +50,16 @@ public class TextRulesTests
     {
         var text = "Compte     Libelle        Montant\n" +
                    "401000     Fournisseur    1.234,50\n" +
-                   "512000     Banque         -12,00";
+                   "512000     Banque         -12,00\n" +
+                   "411000     25.03.2024     450.00";
 
         var info = TableExtractor.BuildFromText(text);
 
-        Assert.Equal(3, info.Grid.Length);
+        Assert.Equal(4, info.Grid.Length);
         Assert.Equal(["Compte", "Libelle", "Montant"], info.Grid[0]);
         Assert.Equal(["401000", "Fournisseur", "1234.50"], info.Grid[1]);
         Assert.Equal("-12.00", info.Grid[2][2]);
+        Assert.Equal(["411000", "25.03.2024", "450.00"], info.Grid[3]);
         Assert.Equal(3, info.ColBoundaries.Length);
         Assert.Equal(0, info.ColBoundaries[0]);
     }

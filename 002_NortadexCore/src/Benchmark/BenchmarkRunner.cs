@@ -63,7 +63,7 @@ public sealed class BenchmarkRunner : IDisposable
         var report = BuildReport(results);
         // ImprovementPct is null when V1 was not run or had no usable result; GetValueOrDefault
         // logs it as 0 in that case.
-        _logger.LogInformation("Benchmark terminé — V2={V2:P1} | V1={V1} | +{Imp:+0.0;-0.0;0}%",
+        _logger.LogInformation("Benchmark terminé — V2={V2:P1} | V1={V1} | {Imp:+0.0;-0.0;0}%",
             report.AccuracyV2,
             report.AccuracyV1.HasValue ? $"{report.AccuracyV1:P1}" : "n/a",
             report.ImprovementPct.GetValueOrDefault());
@@ -169,10 +169,13 @@ public sealed class BenchmarkRunner : IDisposable
                 result.DistanceV1    = ComputeDistance(entry.Expected, v1, entry.FieldType);
                 result.MatchV1       = IsMatch(entry.Expected, v1, entry.FieldType);
             }
-            catch
+            catch (Exception ex)
             {
+                // A failed V1 read counts as a V1 miss, so it is not left out of the V1 figures.
                 sw1.Stop();
                 result.ProcessingMsV1 = sw1.ElapsedMilliseconds;
+                result.MatchV1 = false;
+                _logger.LogWarning("V1 {File} p{Page} — échec : {Msg}", entry.FileName, entry.Page, ex.Message);
             }
         }
 

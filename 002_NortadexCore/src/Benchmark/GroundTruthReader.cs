@@ -90,17 +90,17 @@ public static class GroundTruthReader
 
         for (int i = 0; i < line.Length; i++)
         {
-            // Quote characters switch quoting on and off but are not copied; commas inside quotes
-            // stay in the field, and doubled quotes do not give a literal quote.
+            // Quote characters switch quoting on and off; commas inside quotes stay in the field,
+            // the enclosing quotes are trimmed off, and doubled quotes do not give a literal quote.
             if (line[i] == '"') { inQ = !inQ; continue; }
             if (line[i] == ',' && !inQ)
             {
-                parts.Add(line[start..i]);
+                parts.Add(line[start..i].Trim().Trim('"'));
                 start = i + 1;
             }
         }
         // The last field is always added, so a trailing comma yields an empty final column.
-        parts.Add(line[start..]);
+        parts.Add(line[start..].Trim().Trim('"'));
         return parts.ToArray();
     }
 

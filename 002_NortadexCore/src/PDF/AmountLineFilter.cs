@@ -86,10 +86,9 @@ public static class AmountLineFilter
         if (alphaTokens > 0 && candidates.Count == 1 && candidates[0].TrimStart('-').Length < 3)
             return null;
 
-        // The sign is taken from the raw line rather than the candidates. A leading "-" or a
-        // parenthesised number like "(168,52)" marks the value as negative, so that line returns
-        // "-168,52".
-        var negative = rawLine.TrimStart().StartsWith("-")
+        // A leading "-" on the line or on the amount ("Remise -12,50"), or a parenthesised number
+        // like "(168,52)", marks the value as negative, so that line returns "-168,52".
+        var negative = rawLine.TrimStart().StartsWith("-") || candidates[0].StartsWith("-")
             || Regex.IsMatch(rawLine, @"\(\s*\d[\d\s.,]*\)");
 
         for (var i = 0; i < candidates.Count; i++)

@@ -289,12 +289,13 @@ public static class ImagePreprocessingPipeline
     {
         using var gray = GrayscaleContrast(src, 1f, 0f);
         var px = gray.Pixels;
-        // Pixels at or above the threshold become white and the rest black.
+        // Otsu's dark class includes the threshold itself, so pixels above it become white and
+        // the rest black.
         byte threshold = OtsuThreshold(gray);
         var result = new SKColor[px.Length];
         for (int i = 0; i < px.Length; i++)
         {
-            byte v = px[i].Red >= threshold ? (byte)255 : (byte)0;
+            byte v = px[i].Red > threshold ? (byte)255 : (byte)0;
             result[i] = new SKColor(v, v, v, 255);
         }
         return new SKBitmap(src.Width, src.Height, isOpaque: false) { Pixels = result };

@@ -24,6 +24,7 @@ public class OcrProcessor : IDisposable
     private static readonly SemaphoreSlim RenderGate = new(1, 1);
     private TesseractEnginePool? _enginePool;
     private OcrOrchestratorV2? _orchestratorV2; // V2 orchestrator
+    private readonly object _lazyLock = new();
 
     private const string DefaultLanguages = "fra+eng"; // Français + Anglais
     /// <summary>
@@ -48,15 +49,21 @@ public class OcrProcessor : IDisposable
     /// and the orchestrator.
     /// </summary>
     private TesseractEnginePool GetEnginePool()
-        => _enginePool ??= new TesseractEnginePool(_tessDataPath, DefaultLanguages, Parallelism);
+    {
+        // Page tasks call both getters at once, so creation is locked: one pool, one orchestrator.
+        lock (_lazyLock) return _enginePool ??= new TesseractEnginePool(_tessDataPath, DefaultLanguages, Parallelism);
+    }
 
     private OcrOrchestratorV2 GetOrchestratorV2()
     {
-        if (_orchestratorV2 == null)
+        lock (_lazyLock)
         {
-            _orchestratorV2 = new OcrOrchestratorV2(_logger, GetEnginePool(), _debug, _prepConfig);
+            if (_orchestratorV2 == null)
+            {
+                _orchestratorV2 = new OcrOrchestratorV2(_logger, GetEnginePool(), _debug, _prepConfig);
+            }
+            return _orchestratorV2;
         }
-        return _orchestratorV2;
     }
     
     /// <summary>
@@ -112,14 +119,14 @@ public class OcrProcessor : IDisposable
                 try
                 {
                 // Timeout par page via token lié : une page qui bloque (OCR pathologique)
-                // ne monopolise plus l'engine du pool indéfiniment — elle est abandonnée
-                // (texte vide) au bout de 60 s et le lot continue. Une annulation
-                // utilisateur (cancellationToken) reste propagée normalement.
+                // n'est plus attendue — elle est abandonnée (texte vide) au bout de 60 s et
+                // le lot continue ; son travail en cours garde son engine jusqu'à sa fin. Une
+                // annulation utilisateur (cancellationToken) reste propagée normalement.
                 using var pageCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
                 pageCts.CancelAfter(TimeSpan.FromSeconds(60));
                 try
                 {
-                    pageResults[page] = await ProcessPageAsync(pdfBytes, page, pdfPigTexts[page], pageCts.Token);
+                    pageResults[page] = await ProcessPageAsync(pdfBytes, page, pdfPigTexts[page], pageCts.Token).WaitAsync(pageCts.Token);
                 }
                 catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
                 {

@@ -247,11 +247,11 @@ internal static class ImagePdfWriter
             var pw = p.WPt.ToString("F2", inv); var ph = p.HPt.ToString("F2", inv);
             Obj(pid, () => S($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {pw} {ph}] /Contents {ptid} 0 R /Resources << /XObject << /Im0 {iid} 0 R >> >> >>"));
             var content = System.Text.Encoding.ASCII.GetBytes($"q {pw} 0 0 {ph} 0 0 cm /Im0 Do Q");
-            Obj(ptid, () => { S($"<< /Length {content.Length} >>\nstream\n"); ms.Write(content, 0, content.Length); S("\n"); });
+            Obj(ptid, () => { S($"<< /Length {content.Length} >>\nstream\n"); ms.Write(content, 0, content.Length); S("\nendstream"); });
             Obj(iid, () =>
             {
                 S($"<< /Type /XObject /Subtype /Image /Width {p.W} /Height {p.H} /ColorSpace /{(p.Gray ? "DeviceGray" : "DeviceRGB")} /BitsPerComponent 8 /Filter /DCTDecode /Length {p.Jpeg.Length} >>\nstream\n");
-                ms.Write(p.Jpeg, 0, p.Jpeg.Length); S("\n");
+                ms.Write(p.Jpeg, 0, p.Jpeg.Length); S("\nendstream");
             });
         }
 

@@ -345,10 +345,12 @@ public static class TableExtractor
         var m = _euroRegex.Match(s);
         if (m.Success) s = m.Groups[1].Value + "," + m.Groups[2].Value;
 
-        // Dots are treated as thousands separators and commas as decimals: "1.234,50" becomes
-        // "1234.50".
-        var cleaned = s.Replace("€","").Replace("$","").Replace("\u00A0"," ").Trim()
-            .Replace(" ","").Replace(".","").Replace(",",".");
+        // Dots are treated as thousands separators and commas as decimals when there is a comma
+        // or the dots only group thousands: "1.234,50" becomes "1234.50" and "1.234" "1234".
+        // Otherwise a dot is the decimal mark ("450.00") and a dotted date stays text.
+        var cleaned = s.Replace("€","").Replace("$","").Replace("\u00A0"," ").Trim().Replace(" ","");
+        if (cleaned.Contains(',') || Regex.IsMatch(cleaned, @"^-?\d{1,3}(?:\.\d{3})+$"))
+            cleaned = cleaned.Replace(".","").Replace(",",".");
         // The cleaned form is returned only when it parses as a number; otherwise the text after
         // the percent and euro fixes is kept.
         return double.TryParse(cleaned, NumberStyles.Any, CultureInfo.InvariantCulture, out _)

@@ -45,14 +45,16 @@ internal sealed class TesseractEnginePool : IDisposable
         // The slot is taken before an engine, so at most Size engines are ever created or in use
         // at once.
         _slots.Wait();
-        return new Lease(this, Take());
+        try { return new Lease(this, Take()); }
+        catch { _slots.Release(); throw; }
     }
 
     /// <summary>Rent an engine, asynchronously waiting until one is free.</summary>
     public async Task<Lease> RentAsync()
     {
         await _slots.WaitAsync().ConfigureAwait(false);
-        return new Lease(this, Take());
+        try { return new Lease(this, Take()); }
+        catch { _slots.Release(); throw; }
     }
 
     private TesseractEngine Take()
@@ -65,7 +67,7 @@ internal sealed class TesseractEnginePool : IDisposable
         // at the same time.
         lock (_createLock)
         {
-            // If this throws, the semaphore slot already taken by the caller is not released.
+            // If this throws, Rent releases the semaphore slot it took.
             if (!Directory.Exists(_tessDataPath))
                 throw new DirectoryNotFoundException(
                     $"Dossier tessdata introuvable : {_tessDataPath}\n" +

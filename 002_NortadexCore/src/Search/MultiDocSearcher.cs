@@ -31,6 +31,10 @@ public class MultiDocSearcher
         // 1. FTS5 text search
         var rawResults = await _searchIndex.SearchAsync(query, options.MaxResults);
 
+        // Limit to the requested documents, when a list is given
+        if (options.DocumentIds is { Count: > 0 })
+            rawResults = rawResults.Where(r => options.DocumentIds.Contains(r.DocumentId)).ToList();
+
         // 2. Apply field type filter
         if (options.FieldType.HasValue)
         {

@@ -23,7 +23,7 @@ public static class StatusEndpoints
                 running = true,
                 pendingImports = queue.PendingCount,
                 at = DateTime.UtcNow,
-                uptimeSeconds = Environment.TickCount64 / 1000,
+                uptimeSeconds = (long)(DateTime.Now - System.Diagnostics.Process.GetCurrentProcess().StartTime).TotalSeconds,
                 dotnetVersion = Environment.Version.ToString()
             });
         });

@@ -17,7 +17,7 @@ namespace Nortadex.AddIn.Tests
         {
             // CodeBase is where the tests were built; Location may be xunit's shadow copy.
             var dll = Path.Combine(Path.GetDirectoryName(new System.Uri(typeof(RibbonTests).Assembly.CodeBase).LocalPath),
-                "../../../../../001_Nortadex/bin/Debug/net48/Nortadex.AddIn.Vsto.dll");
+                "../../../../../Nortadex.AddIn.Vsto/bin/Debug/net48/Nortadex.AddIn.Vsto.dll");
             var addIn = Assembly.LoadFrom(Path.GetFullPath(dll));
             var ribbon = addIn.GetType("Nortadex.AddIn.Vsto.Ribbon.AuditRibbon");
 

@@ -50,8 +50,8 @@ namespace Nortadex.AddIn.Vsto.Services
         {
             try
             {
-                string s = await _http.GetStringAsync("/api/status");
-                return JsonConvert.DeserializeObject<ServiceStatus>(s);
+                string json = await _http.GetStringAsync("/api/status");
+                return JsonConvert.DeserializeObject<ServiceStatus>(json);
             }
             catch
             {
@@ -63,8 +63,8 @@ namespace Nortadex.AddIn.Vsto.Services
         {
             try
             {
-                string s = await _http.GetStringAsync("/api/documents");
-                return JsonConvert.DeserializeObject<DocumentDto[]>(s);
+                string json = await _http.GetStringAsync("/api/documents");
+                return JsonConvert.DeserializeObject<DocumentDto[]>(json);
             }
             catch (Exception ex)
             {
@@ -110,8 +110,8 @@ namespace Nortadex.AddIn.Vsto.Services
         {
             try
             {
-                string s = await _http.GetStringAsync("/api/documents/" + documentId);
-                return JsonConvert.DeserializeObject<DocumentDto>(s);
+                string json = await _http.GetStringAsync("/api/documents/" + documentId);
+                return JsonConvert.DeserializeObject<DocumentDto>(json);
             }
             catch (Exception ex)
             {
@@ -185,8 +185,8 @@ namespace Nortadex.AddIn.Vsto.Services
         {
             try
             {
-                string s = await _http.GetStringAsync("/api/documents/" + documentId + "/progress");
-                return JsonConvert.DeserializeObject<ImportProgressDto>(s);
+                string json = await _http.GetStringAsync("/api/documents/" + documentId + "/progress");
+                return JsonConvert.DeserializeObject<ImportProgressDto>(json);
             }
             catch (Exception ex)
             {
@@ -227,8 +227,8 @@ namespace Nortadex.AddIn.Vsto.Services
                     System.Globalization.CultureInfo.InvariantCulture,
                     "/api/documents/{0}/pages/{1}/extract-text?x={2:F6}&y={3:F6}&w={4:F6}&h={5:F6}&profile={6}",
                     documentId, page, x, y, w, h, profile ?? "text");
-                string s = await _http.GetStringAsync(url);
-                ExtractTextResultDto result = JsonConvert.DeserializeObject<ExtractTextResultDto>(s);
+                string json = await _http.GetStringAsync(url);
+                ExtractTextResultDto result = JsonConvert.DeserializeObject<ExtractTextResultDto>(json);
                 return result?.Text ?? string.Empty;
             }
             catch (Exception ex)
@@ -260,8 +260,8 @@ namespace Nortadex.AddIn.Vsto.Services
                         url += "&cols=" + boundaries;
                 }
 
-                string s = await _http.GetStringAsync(url);
-                return JsonConvert.DeserializeObject<ExtractTableResultDto>(s);
+                string json = await _http.GetStringAsync(url);
+                return JsonConvert.DeserializeObject<ExtractTableResultDto>(json);
             }
             catch (Exception ex)
             {
@@ -285,8 +285,8 @@ namespace Nortadex.AddIn.Vsto.Services
             try
             {
                 string url = "/api/links/cell/" + Uri.EscapeDataString(workbookId) + "/" + Uri.EscapeDataString(sheetName) + "/" + Uri.EscapeDataString(cellAddress);
-                string s = await _http.GetStringAsync(url);
-                return JsonConvert.DeserializeObject<CellLinkDto>(s);
+                string json = await _http.GetStringAsync(url);
+                return JsonConvert.DeserializeObject<CellLinkDto>(json);
             }
             catch (Exception ex)
             {

@@ -339,12 +339,12 @@ namespace Nortadex.AddIn.Vsto.TaskPane
             }
             foreach (var z in zonesToRemove) canvas.Children.Remove(z);
 
-            var ActualW = canvas.ActualWidth;
-            var ActualH = canvas.ActualHeight;
+            var canvasWidth = canvas.ActualWidth;
+            var canvasHeight = canvas.ActualHeight;
 
             // An unmeasured canvas keeps no zones. A later redraw, at Loaded or Render priority,
             // draws them once layout has happened.
-            if (ActualW <= 0 || ActualH <= 0)
+            if (canvasWidth <= 0 || canvasHeight <= 0)
                 return;
 
             foreach (var link in _docLinks)
@@ -355,10 +355,10 @@ namespace Nortadex.AddIn.Vsto.TaskPane
                 if (link.ZoneW <= 0.0) continue;
 
                 var isActive = !string.IsNullOrEmpty(_activeLinkId) && link.Id == _activeLinkId;
-                var px = link.ZoneX * ActualW;
-                var py = link.ZoneY * ActualH;
-                var pw = link.ZoneW * ActualW;
-                var ph = link.ZoneH * ActualH;
+                var px = link.ZoneX * canvasWidth;
+                var py = link.ZoneY * canvasHeight;
+                var pw = link.ZoneW * canvasWidth;
+                var ph = link.ZoneH * canvasHeight;
 
                 // The active link is drawn as the editable confirmed zone and becomes the
                 // move/resize target, instead of a status-coloured box.
@@ -774,8 +774,7 @@ namespace Nortadex.AddIn.Vsto.TaskPane
             // accumulator.
             if (_extractionMode == ExtractionMode.Calcul)
             {
-                // Despite its name, this flag reads the Ctrl keys.
-                bool shiftHeld = (System.Windows.Input.Keyboard.IsKeyDown(Key.LeftCtrl) || System.Windows.Input.Keyboard.IsKeyDown(Key.RightCtrl));
+                bool ctrlHeld = Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl);
                 var numbers = ExtractNumbers(text);
                 // A zone with no numbers also discards the zones already accumulated, not just
                 // itself.
@@ -784,7 +783,7 @@ namespace Nortadex.AddIn.Vsto.TaskPane
                     _formulaParts.Add(FormatSum(n));
                 _zoneCount++;
                 var total = BuildFormula(_formulaParts);
-                if (shiftHeld)
+                if (ctrlHeld)
                 {
                     // The "  (n zones)" suffix written here is what BtnInsertZoneText_Click strips
                     // by looking for "  (".

@@ -815,9 +815,8 @@ public sealed partial class ThisAddIn
             vm?.EndOperation();
             AddinLogger.Info("[UI] Verify END success");
             var cellDisplay  = capturedCell.Value2?.ToString() ?? string.Empty;
-            var pdfDisplay   = capturedPdfText;
 
-            if (ValuesMatch(pdfDisplay, cellDisplay))
+            if (ValuesMatch(capturedPdfText, cellDisplay))
             {
                 ValidateActiveCell(link);
                 System.Windows.MessageBox.Show(
@@ -829,7 +828,7 @@ public sealed partial class ThisAddIn
             else
             {
                 if (System.Windows.MessageBox.Show(
-                        $"Divergence détectée :\n\n  PDF     :  {pdfDisplay.Trim()}\n  Cellule :  {cellDisplay}\n\nMarquer la cellule comme Anomalie ?",
+                        $"Divergence détectée :\n\n  PDF     :  {capturedPdfText.Trim()}\n  Cellule :  {cellDisplay}\n\nMarquer la cellule comme Anomalie ?",
                         "Nortadex — Vérification",
                         System.Windows.MessageBoxButton.YesNo,
                         System.Windows.MessageBoxImage.Warning)
@@ -1009,7 +1008,7 @@ public sealed partial class ThisAddIn
                 // Link i sits on sheet row i + 2 because row 1 holds the headers. The run ends at
                 // row i + 1, the row of link i − 1. Example: a run over links 3..5 stops at i = 6
                 // and paints sheet rows 5 to 7.
-                var rng = (Excel.Range)sheet.Range[
+                var rng = sheet.Range[
                     sheet.Cells[runStart + 2, 1],
                     sheet.Cells[i + 1, cols]];
                 rng.Interior.Color = bgTarget;
@@ -1246,8 +1245,7 @@ public sealed partial class ThisAddIn
     {
         if (!await _api.IsServiceAliveAsync())
         {
-            bool launched = TryLaunchServiceProcess();
-            if (launched)
+            if (TryLaunchServiceProcess())
                 await Task.Delay(2000);
         }
         _mainPane?.InitializeAsync();

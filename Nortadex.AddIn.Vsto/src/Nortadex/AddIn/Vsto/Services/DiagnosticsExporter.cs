@@ -184,23 +184,21 @@ namespace Nortadex.AddIn.Vsto.Services
             // no database.
             var dbSizeKb = hasDb ? new FileInfo(dbPath).Length / 1024 : -1;
 
-            var serviceExePath = System.IO.Path.Combine(
-                Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "Nortadex", "Nortadex.Service.exe");
+            var serviceExePath = Path.Combine(DataDir, "Nortadex.Service.exe");
 
             var addinVersion = System.Reflection.Assembly.GetExecutingAssembly()
                 .GetName().Version?.ToString() ?? "unknown";
 
-            var serviceLogDir = System.IO.Path.Combine(DataDir, "logs");
+            var serviceLogDir = Path.Combine(DataDir, "logs");
             // Uses the same selection rule as CopyServiceLog, so the manifest names the file that
             // was copied, unless a log is written between the two calls.
-            var latestServiceLog = System.IO.Directory.Exists(serviceLogDir)
-                ? System.IO.Directory.GetFiles(serviceLogDir, "service-*.log")
-                      .OrderByDescending(f => System.IO.File.GetLastWriteTime(f))
+            var latestServiceLog = Directory.Exists(serviceLogDir)
+                ? Directory.GetFiles(serviceLogDir, "service-*.log")
+                      .OrderByDescending(f => File.GetLastWriteTime(f))
                       .FirstOrDefault()
                 : null;
 
-            var manifest = new JObject
+            return new JObject
             {
                 // Horodatage et machine
                 ["export_timestamp"]    = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
@@ -220,12 +218,12 @@ namespace Nortadex.AddIn.Vsto.Services
 
                 // Chemins et état des fichiers
                 ["service_exe_path"]    = serviceExePath,
-                ["service_exe_exists"]  = System.IO.File.Exists(serviceExePath),
+                ["service_exe_exists"]  = File.Exists(serviceExePath),
                 ["db_path"]             = dbPath,
                 ["db_exists"]           = hasDb,
                 ["db_size_kb"]          = dbSizeKb,
                 ["addin_log_path"]      = AddinLogger.GetLogPath(),
-                ["addin_log_exists"]    = System.IO.File.Exists(AddinLogger.GetLogPath()),
+                ["addin_log_exists"]    = File.Exists(AddinLogger.GetLogPath()),
                 ["service_log_folder"]  = serviceLogDir,
                 ["service_log_file"]    = latestServiceLog ?? "none",
 
@@ -234,8 +232,6 @@ namespace Nortadex.AddIn.Vsto.Services
                 ["note_sensitive_data"] = "Ce bundle ne contient pas de PDF ni de données documentaires.",
                 ["environment_checks"]  = BuildEnvChecksSection(envReport),
             };
-
-            return manifest;
         }
 
         private static JToken BuildEnvChecksSection(EnvironmentDiagnosticsReport report)

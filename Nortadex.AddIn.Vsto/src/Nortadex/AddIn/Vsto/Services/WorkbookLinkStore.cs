@@ -273,10 +273,9 @@ namespace Nortadex.AddIn.Vsto.Services
         {
             if (string.IsNullOrEmpty(s)) return null;
             var parts = s.Split(',');
-            var list  = new System.Collections.Generic.List<double>();
+            var list  = new List<double>();
             foreach (var p in parts)
-                if (double.TryParse(p, System.Globalization.NumberStyles.Any,
-                        System.Globalization.CultureInfo.InvariantCulture, out var v))
+                if (double.TryParse(p, NumberStyles.Any, CultureInfo.InvariantCulture, out var v))
                     list.Add(v);
             // Tokens that do not parse are dropped; if none are left the result is null, never an
             // empty array.

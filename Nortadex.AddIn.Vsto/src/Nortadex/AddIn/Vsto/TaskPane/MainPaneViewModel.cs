@@ -57,14 +57,14 @@ namespace Nortadex.AddIn.Vsto.TaskPane
                 _ => all.AsEnumerable() // Tous
             };
 
-            RunOnUi((Action)(() =>
+            RunOnUi(() =>
             {
                 LogEntries.Clear();
                 // The list is reversed here to put the most recent entries at the top, which
                 // assumes GetRecentEntries returns the oldest entry first.
                 foreach (var entry in Enumerable.Reverse(filtered))  // plus récents en haut
                     LogEntries.Add(entry);
-            }));
+            });
         }
 
 
@@ -84,7 +84,7 @@ namespace Nortadex.AddIn.Vsto.TaskPane
 
                     // Proposer la sauvegarde via SaveFileDialog
                     string savedPath = null;
-                    RunOnUi((Action)(() =>
+                    RunOnUi(() =>
                     {
                         var dlg = new SaveFileDialog
                         {
@@ -97,14 +97,14 @@ namespace Nortadex.AddIn.Vsto.TaskPane
                         // savedPath is assigned inside the UI action. This is only safe because
                         // RunOnUi blocks until the dialog closes.
                         if (dlg.ShowDialog() == true) savedPath = dlg.FileName;
-                    }));
+                    });
 
                     if (savedPath != null)
                     {
                         // Overwrite is allowed because the dialog already asked the user for the
                         // target path.
                         File.Copy(zipPath, savedPath, overwrite: true);
-                        RunOnUi((Action)(() => ServiceStatus = "Bundle de diagnostic exporté avec succès."));
+                        RunOnUi(() => ServiceStatus = "Bundle de diagnostic exporté avec succès.");
                     }
 
                     // Nettoyer le fichier temporaire
@@ -113,7 +113,7 @@ namespace Nortadex.AddIn.Vsto.TaskPane
                 catch (Exception ex)
                 {
                     AddinLogger.Error("ExportDiagnosticsAsync", ex);
-                    RunOnUi((Action)(() => ServiceStatus = "Impossible d'exporter les diagnostics."));
+                    RunOnUi(() => ServiceStatus = "Impossible d'exporter les diagnostics.");
                     // The return still goes through the outer finally, so busy is always released.
                     return;
                 }
@@ -135,7 +135,7 @@ namespace Nortadex.AddIn.Vsto.TaskPane
                 // after busy is released, and the previous report and checks stay in place.
                 var report = await EnvironmentDiagnosticsService.RunAsync(_api);
                 _lastDiagReport = report;
-                RunOnUi((Action)(() =>
+                RunOnUi(() =>
                 {
                     DiagChecks.Clear();
                     foreach (var c in report.Checks) DiagChecks.Add(c);
@@ -149,7 +149,7 @@ namespace Nortadex.AddIn.Vsto.TaskPane
                         : report.WarningCount > 0
                             ? $"OK avec {report.WarningCount} avertissement(s)"
                             : "Environnement OK";
-                }));
+                });
                 AddinLogger.Log("[DIAG] On-demand diagnostics END");
             }
             finally
@@ -486,8 +486,7 @@ namespace Nortadex.AddIn.Vsto.TaskPane
                 // The active workbook may be missing, for example with no workbook open, or
                 // unreachable through COM. Both cases yield null, and the caller treats that as an
                 // embed failure.
-                var wb = ThisAddIn.Instance?.Application?.ActiveWorkbook;
-                return wb;
+                return ThisAddIn.Instance?.Application?.ActiveWorkbook;
             }
             catch { return null; }
         }
@@ -722,14 +721,14 @@ namespace Nortadex.AddIn.Vsto.TaskPane
                         else
                         {
                             AddinLogger.Error($"[UI] Preview restauration KO — ImportDocumentFromBytes null | docId={doc.Id}");
-                            RunOnUi((Action)(() => ServiceStatus = "Impossible de restaurer le document depuis le classeur. Le fichier est peut-être corrompu."));
+                            RunOnUi(() => ServiceStatus = "Impossible de restaurer le document depuis le classeur. Le fichier est peut-être corrompu.");
                             return;
                         }
                     }
                     else
                     {
                         AddinLogger.Error($"[UI] Preview restauration KO — bytes null | docId={doc.Id}");
-                        RunOnUi((Action)(() => ServiceStatus = "Impossible de restaurer le document depuis le classeur. Le fichier est peut-être corrompu."));
+                        RunOnUi(() => ServiceStatus = "Impossible de restaurer le document depuis le classeur. Le fichier est peut-être corrompu.");
                         return;
                     }
                 }
@@ -739,12 +738,12 @@ namespace Nortadex.AddIn.Vsto.TaskPane
                 if (ct.IsCancellationRequested) return;
 
                 // 4. Créer les placeholders (sans image)
-                RunOnUi((Action)(() =>
+                RunOnUi(() =>
                 {
                     Pages.Clear();
                     for (int i = 1; i <= totalPages; i++)
                         Pages.Add(new PagePreviewItem { DocumentId = doc.Id, PageNumber = i });
-                }));
+                });
                 AddinLogger.Info($"[UI] Preview placeholders ajoutés | docId={doc.Id} | totalPages={totalPages}");
 
                 // 5. Charger chaque page en arrière-plan (max 3 simultanées).
@@ -771,7 +770,7 @@ namespace Nortadex.AddIn.Vsto.TaskPane
                         if (imgBytes != null)
                         {
                             AddinLogger.Info($"[UI] Preview GetPageImage OK | p{item.PageNumber} | {imgBytes.Length} bytes");
-                            RunOnUi((Action)(() =>
+                            RunOnUi(() =>
                             {
                                 try
                                 {
@@ -798,7 +797,7 @@ namespace Nortadex.AddIn.Vsto.TaskPane
                                     AddinLogger.Warn($"[UI] Preview BitmapImage decode fail | p{item.PageNumber} | {decEx.Message}");
                                     item.IsLoading = false;
                                 }
-                            }));
+                            });
                         }
                         else
                         {
@@ -806,20 +805,20 @@ namespace Nortadex.AddIn.Vsto.TaskPane
                             // Only a missing first page changes the status text. For later pages,
                             // the placeholder just stops showing its loading state.
                             if (item.PageNumber == 1)
-                                RunOnUi((Action)(() =>
+                                RunOnUi(() =>
                                 {
                                     item.IsLoading = false;
                                     ServiceStatus = "Impossible d'afficher le document PDF.";
-                                }));
+                                });
                             else
-                                RunOnUi((Action)(() => item.IsLoading = false));
+                                RunOnUi(() => item.IsLoading = false);
                         }
                     }
                     catch (OperationCanceledException) { /* normal lors d'un refresh */ }
                     catch (Exception ex)
                     {
                         AddinLogger.Warn($"[UI] Preview LoadPage exception | p{item.PageNumber} | {ex.Message}");
-                        RunOnUi((Action)(() => item.IsLoading = false));
+                        RunOnUi(() => item.IsLoading = false);
                     }
                     finally { semaphore.Release(); }
                 });
@@ -836,7 +835,7 @@ namespace Nortadex.AddIn.Vsto.TaskPane
                     if (loadedCount == 0 && totalPages > 0)
                     {
                         AddinLogger.Error($"[UI] Preview END — 0 pages chargées | docId={doc.Id}");
-                        RunOnUi((Action)(() => ServiceStatus = "Impossible d'afficher l'aperçu du document."));
+                        RunOnUi(() => ServiceStatus = "Impossible d'afficher l'aperçu du document.");
                     }
                 }
             }
@@ -871,9 +870,9 @@ namespace Nortadex.AddIn.Vsto.TaskPane
                 var text = await _api.ExtractTextFromRegionAsync(_previewDocumentId, pageNumber, x, y, w, h, profile);
                 // The placeholder text is shown only in the UI. The caller still receives the raw
                 // service text, which may be null or blank.
-                RunOnUi((Action)(() => ExtractedZoneText = string.IsNullOrWhiteSpace(text)
+                RunOnUi(() => ExtractedZoneText = string.IsNullOrWhiteSpace(text)
                     ? "(aucun texte dans cette zone)"
-                    : text));
+                    : text);
                 AddinLogger.Info($"[UI] OCR END success | p{pageNumber} → {text?.Length ?? 0} car.");
                 return text;
             }
@@ -885,9 +884,9 @@ namespace Nortadex.AddIn.Vsto.TaskPane
                                 ex is System.TimeoutException;
                 AddinLogger.Error($"ExtractZoneText | timeout={isTimeout}", ex);
                 AddinLogger.Info($"[UI] OCR END fail | timeout={isTimeout}");
-                RunOnUi((Action)(() => ServiceStatus = isTimeout
+                RunOnUi(() => ServiceStatus = isTimeout
                     ? "L'extraction a pris trop de temps. Réessayez."
-                    : "L'extraction a échoué. Réessayez sur une autre zone."));
+                    : "L'extraction a échoué. Réessayez sur une autre zone.");
                 return null;
             }
             finally { SetBusy(false); }
@@ -923,7 +922,7 @@ namespace Nortadex.AddIn.Vsto.TaskPane
             {
                 AddinLogger.Error("ExtractTable", ex);
                 AddinLogger.Info("[UI] Table END fail");
-                RunOnUi((Action)(() => ServiceStatus = "L'extraction du tableau a échoué."));
+                RunOnUi(() => ServiceStatus = "L'extraction du tableau a échoué.");
                 return null;
             }
             finally { SetBusy(false); }
@@ -942,7 +941,7 @@ namespace Nortadex.AddIn.Vsto.TaskPane
                     // Results are capped at 50. TotalMatches may be larger than the number of hits
                     // shown.
                     result = await _api.SearchAsync(SearchQuery, null, 50);
-                    RunOnUi((Action)(() =>
+                    RunOnUi(() =>
                     {
                         SearchResults.Clear();
                         if (result?.Results != null)
@@ -951,12 +950,12 @@ namespace Nortadex.AddIn.Vsto.TaskPane
                             SearchStatus = $"{result.TotalMatches} resultat(s) en {result.SearchDurationMs:F0} ms";
                         }
                         else SearchStatus = "Aucun résultat pour cette recherche.";
-                    }));
+                    });
                 }
                 catch (Exception ex)
                 {
                     AddinLogger.Error("SearchAsync", ex);
-                    RunOnUi((Action)(() => SearchStatus = "La recherche a échoué. Vérifiez que le service est actif."));
+                    RunOnUi(() => SearchStatus = "La recherche a échoué. Vérifiez que le service est actif.");
                 }
             }
             finally { SetBusy(false); }
@@ -990,12 +989,12 @@ namespace Nortadex.AddIn.Vsto.TaskPane
         /// indeterminate only on release, which keeps the last percentage visible between polls.
         /// </summary>
         private void SetBusy(bool busy, string message = "") =>
-            RunOnUi((Action)(() =>
+            RunOnUi(() =>
             {
                 IsBusy = busy;
                 BusyMessage = message;
                 if (!busy) ProgressPercent = null; // reset indéterminé uniquement quand on libère
-            }));
+            });
 
         private void RunOnUi(Action action)
         {

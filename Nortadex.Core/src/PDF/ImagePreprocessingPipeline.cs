@@ -16,20 +16,20 @@ public static class ImagePreprocessingPipeline
     /// rather than the source itself. A variant whose work throws is silently left out, so the list
     /// may be shorter than requested or empty.
     /// </summary>
-    public static System.Collections.Generic.List<ImageVariant> GenerateVariants(
+    public static List<ImageVariant> GenerateVariants(
         SKBitmap source,
         bool includeDeskew = true,
         OcrPreprocessingConfig? config = null,
         VariantType[]? only = null)
     {
         var maxDim = config?.MaxImageDimension ?? DefaultMaxDimension;
-        var list = new System.Collections.Generic.List<ImageVariant>();
+        var list = new List<ImageVariant>();
 
         // A null config enables every type and a null filter allows every type; an empty filter
         // array allows none.
         bool shouldRun(VariantType type) =>
             (config == null || config.IsEnabled(type))
-            && (only == null || System.Array.IndexOf(only, type) >= 0);
+            && (only == null || Array.IndexOf(only, type) >= 0);
 
         if (shouldRun(VariantType.Original))
         {
@@ -133,7 +133,7 @@ public static class ImagePreprocessingPipeline
         // Deskew is gated differently from the others: with a config present its setting wins and
         // includeDeskew is ignored, while without one includeDeskew decides.
         if ((config?.IsEnabled(VariantType.Deskew) ?? includeDeskew) &&
-            (only == null || System.Array.IndexOf(only, VariantType.Deskew) >= 0))
+            (only == null || Array.IndexOf(only, VariantType.Deskew) >= 0))
         {
             TryAdd(list, () =>
             {
@@ -233,7 +233,7 @@ public static class ImagePreprocessingPipeline
     /// Swallows every exception from the factory and drops null results, so one failing variant
     /// cannot abort the others.
     /// </summary>
-    private static void TryAdd(System.Collections.Generic.List<ImageVariant> list, System.Func<ImageVariant> factory)
+    private static void TryAdd(List<ImageVariant> list, Func<ImageVariant> factory)
     {
         try
         {
@@ -241,7 +241,7 @@ public static class ImagePreprocessingPipeline
             if (v?.Bitmap != null)
                 list.Add(v);
         }
-        catch (System.Exception)
+        catch (Exception)
         {
         }
     }
@@ -254,7 +254,7 @@ public static class ImagePreprocessingPipeline
     private static SKBitmap Cap(SKBitmap src, int maxDim = DefaultMaxDimension)
     {
         if (src.Width <= maxDim && src.Height <= maxDim) return src.Copy();
-        var scale = System.Math.Min((float)maxDim / src.Width, (float)maxDim / src.Height);
+        var scale = Math.Min((float)maxDim / src.Width, (float)maxDim / src.Height);
         var w = (int)(src.Width * scale);
         var h = (int)(src.Height * scale);
         return src.Resize(new SKImageInfo(w, h), new SKSamplingOptions(SKCubicResampler.Mitchell)) ?? src.Copy();
@@ -377,7 +377,7 @@ public static class ImagePreprocessingPipeline
     }
 
     private static byte Clamp(float value)
-        => (byte)System.Math.Max(0, System.Math.Min(255, (int)System.MathF.Round(value)));
+        => (byte)Math.Max(0, Math.Min(255, (int)MathF.Round(value)));
 
     /// <summary>
     /// Isolates saturated (colored) pixels into a B&W bitmap, then deskews using row-variance.
@@ -389,7 +389,7 @@ public static class ImagePreprocessingPipeline
         float angle = DetectSkewAngleWide(isolated);
         // Angles under half a degree are not rotated, which avoids resampling blur for negligible
         // gains.
-        if (System.MathF.Abs(angle) < 0.5f)
+        if (MathF.Abs(angle) < 0.5f)
         {
             // No significant skew — just re-save as clean bitmap
             var copy = new SKBitmap(isolated.Width, isolated.Height, isOpaque: false);
@@ -407,9 +407,9 @@ public static class ImagePreprocessingPipeline
     {
         // Computes the bounding box of the rotated rectangle: for example, a 100x100 image at 45
         // degrees needs ceil(141.42) = 142 on each side.
-        double rad = System.Math.Abs(angleDeg) * System.Math.PI / 180.0;
-        int newW = (int)System.Math.Ceiling(src.Width  * System.Math.Cos(rad) + src.Height * System.Math.Sin(rad));
-        int newH = (int)System.Math.Ceiling(src.Width  * System.Math.Sin(rad) + src.Height * System.Math.Cos(rad));
+        double rad = Math.Abs(angleDeg) * Math.PI / 180.0;
+        int newW = (int)Math.Ceiling(src.Width  * Math.Cos(rad) + src.Height * Math.Sin(rad));
+        int newH = (int)Math.Ceiling(src.Width  * Math.Sin(rad) + src.Height * Math.Cos(rad));
         var dest = new SKBitmap(newW, newH, isOpaque: false);
         using var c = new SKCanvas(dest);
         c.Clear(SKColors.White);
@@ -429,8 +429,8 @@ public static class ImagePreprocessingPipeline
             for (int x = 0; x < src.Width; x++)
             {
                 var c = src.GetPixel(x, y);
-                int max = System.Math.Max(c.Red, System.Math.Max(c.Green, c.Blue));
-                int min = System.Math.Min(c.Red, System.Math.Min(c.Green, c.Blue));
+                int max = Math.Max(c.Red, Math.Max(c.Green, c.Blue));
+                int min = Math.Min(c.Red, Math.Min(c.Green, c.Blue));
                 // A pixel counts as ink when its channel spread exceeds 40 and it is not near
                 // black; gray and dark pixels are treated as background.
                 bool isColored = (max - min) > 40 && max > 60;
@@ -485,7 +485,7 @@ public static class ImagePreprocessingPipeline
     private static SKBitmap Deskew(SKBitmap src)
     {
         float angle = DetectSkewAngle(src);
-        if (System.MathF.Abs(angle) < 0.5f)
+        if (MathF.Abs(angle) < 0.5f)
             return GrayscaleContrast(src, contrast: 1.4f, brightnessOffset: -10f);
 
         using var rotated = RotateBitmap(src, angle);
@@ -582,16 +582,14 @@ public static class ImagePreprocessingPipeline
         {
             for (int x = 0; x < w; x++)
             {
-                // The names are swapped: x0 and x1 are row bounds taken from y and clamped to the
-                // height, and y0 and y1 are column bounds taken from x.
-                int x0 = System.Math.Max(0, y - blockSize / 2);
-                int x1 = System.Math.Min(h - 1, y + blockSize / 2);
-                int y0 = System.Math.Max(0, x - blockSize / 2);
-                int y1 = System.Math.Min(w - 1, x + blockSize / 2);
+                int y0 = Math.Max(0, y - blockSize / 2);
+                int y1 = Math.Min(h - 1, y + blockSize / 2);
+                int x0 = Math.Max(0, x - blockSize / 2);
+                int x1 = Math.Min(w - 1, x + blockSize / 2);
 
                 float sum = 0; int cnt = 0;
-                for (int row = x0; row <= x1; row++)
-                    for (int col = y0; col <= y1; col++) { sum += px[row * w + col].Red; cnt++; }
+                for (int row = y0; row <= y1; row++)
+                    for (int col = x0; col <= x1; col++) { sum += px[row * w + col].Red; cnt++; }
 
                 float localMean = (cnt > 0 ? sum / cnt : 128) - offset;
                 byte v = px[y * w + x].Red < localMean ? (byte)0 : (byte)255;
@@ -627,8 +625,8 @@ public static class ImagePreprocessingPipeline
         {
             for (int x = 0; x < w; x++)
             {
-                int y0 = System.Math.Max(0, y - radius), y1 = System.Math.Min(h - 1, y + radius);
-                int x0 = System.Math.Max(0, x - radius), x1 = System.Math.Min(w - 1, x + radius);
+                int y0 = Math.Max(0, y - radius), y1 = Math.Min(h - 1, y + radius);
+                int x0 = Math.Max(0, x - radius), x1 = Math.Min(w - 1, x + radius);
                 // Starts at the identity for the chosen operation: 0 for max and 255 for min.
                 float val = max ? 0 : 255f;
                 for (int row = y0; row <= y1; row++)
@@ -637,7 +635,7 @@ public static class ImagePreprocessingPipeline
                         float v = px[row * w + col].Red;
                         if (max ? v > val : v < val) val = v;
                     }
-                byte r = (byte)System.Math.Clamp((int)val, 0, 255);
+                byte r = (byte)Math.Clamp((int)val, 0, 255);
                 result[y * w + x] = new SKColor(r, r, r, 255);
             }
         }

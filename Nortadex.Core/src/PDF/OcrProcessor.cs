@@ -388,9 +388,9 @@ public class OcrProcessor : IDisposable
             var eh = Math.Min(1.0 - ey, h + 2 * mx);
 
             // The PDF is handed to PDFtoImage as a Base64 string.
-            var pdfBytes = Convert.ToBase64String(File.ReadAllBytes(pdfPath));
+            var pdfBase64 = Convert.ToBase64String(File.ReadAllBytes(pdfPath));
             using var fullBitmap = PDFtoImage.Conversion.ToImage(
-                pdfBytes,
+                pdfBase64,
                 page: pageNumber - 1,
                 options: new PDFtoImage.RenderOptions(Dpi: 300));
 
@@ -434,9 +434,9 @@ public class OcrProcessor : IDisposable
         // Rendu unique de la zone en mémoire, partagé par les deux passes
         var (pngBytes, bmpW, bmpH) = await Task.Run(() =>
         {
-            var pdfBytes = Convert.ToBase64String(File.ReadAllBytes(pdfPath));
+            var pdfBase64 = Convert.ToBase64String(File.ReadAllBytes(pdfPath));
             using var fullBitmap = PDFtoImage.Conversion.ToImage(
-                pdfBytes, page: pageNumber - 1,
+                pdfBase64, page: pageNumber - 1,
                 options: new PDFtoImage.RenderOptions(Dpi: 300));
 
             int cx = Math.Max(0, (int)(x * fullBitmap.Width));
@@ -606,9 +606,9 @@ public class OcrProcessor : IDisposable
     {
         return await Task.Run(async () =>
         {
-            var pdfBytes = Convert.ToBase64String(File.ReadAllBytes(pdfPath));
+            var pdfBase64 = Convert.ToBase64String(File.ReadAllBytes(pdfPath));
             using var fullBitmap = PDFtoImage.Conversion.ToImage(
-                pdfBytes,
+                pdfBase64,
                 page: pageNumber - 1,
                 options: new PDFtoImage.RenderOptions(Dpi: 300));
 

@@ -26,10 +26,10 @@ internal static class WindowsOcrEngine
             var engine = GetEngine();
             if (engine is null) return new List<WordBox>();
 
-            using var sb = await ToSoftwareBitmapAsync(bitmap);
-            if (sb is null) return new List<WordBox>();
+            using var softwareBitmap = await ToSoftwareBitmapAsync(bitmap);
+            if (softwareBitmap is null) return new List<WordBox>();
 
-            var result = await engine.RecognizeAsync(sb);
+            var result = await engine.RecognizeAsync(softwareBitmap);
             var wordBoxes = new List<WordBox>();
             double bw = bitmap.Width, bh = bitmap.Height;
             // Guards the normalisation below against division by zero; checked only after

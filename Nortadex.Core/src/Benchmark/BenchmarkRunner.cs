@@ -22,7 +22,7 @@ public sealed class BenchmarkRunner : IDisposable
         _logger = logger ?? Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance;
         _ocr    = new OcrProcessor(
             Microsoft.Extensions.Logging.Abstractions.NullLogger<OcrProcessor>.Instance,
-            config.TessDataPath, null, null);
+            config.TessDataPath);
     }
 
     /// <summary>Lance le benchmark. Retourne le rapport complet.</summary>
@@ -96,18 +96,18 @@ public sealed class BenchmarkRunner : IDisposable
         // to the text profile and free-text handling.
         var profile = entry.FieldType switch
         {
-            "Amount"        => Nortadex.Core.PDF.ZoneOcrProfile.Number,
-            "Date"          => Nortadex.Core.PDF.ZoneOcrProfile.Date,
-            "InvoiceNumber" => Nortadex.Core.PDF.ZoneOcrProfile.InvoiceNumber,
-            _               => Nortadex.Core.PDF.ZoneOcrProfile.Text
+            "Amount"        => ZoneOcrProfile.Number,
+            "Date"          => ZoneOcrProfile.Date,
+            "InvoiceNumber" => ZoneOcrProfile.InvoiceNumber,
+            _               => ZoneOcrProfile.Text
         };
 
         var fieldType = entry.FieldType switch
         {
-            "Amount"        => Nortadex.Core.Models.FieldType.Amount,
-            "Date"          => Nortadex.Core.Models.FieldType.Date,
-            "InvoiceNumber" => Nortadex.Core.Models.FieldType.InvoiceNumber,
-            _               => Nortadex.Core.Models.FieldType.FreeText
+            "Amount"        => FieldType.Amount,
+            "Date"          => FieldType.Date,
+            "InvoiceNumber" => FieldType.InvoiceNumber,
+            _               => FieldType.FreeText
         };
 
         // ── V2 ───────────────────────────────────────────────────────────────
@@ -117,14 +117,13 @@ public sealed class BenchmarkRunner : IDisposable
             // V2 : OCR Tesseract via ExtractRegionTextAsync, puis FieldNormalizationService.Normalize()
             var textRaw = (await _ocr.ExtractRegionTextAsync(
                 pdfPath, entry.Page, entry.X, entry.Y, entry.W, entry.H,
-                profile, 0.03)).Item1;
+                profile, 0.03)).Text;
 
             string v2;
-            if (fieldType != Nortadex.Core.Models.FieldType.FreeText)
+            if (fieldType != FieldType.FreeText)
             {
                 // Amount/Date/InvoiceNumber : FieldNormalizationService pour canonicaliser le format
-                var normalized = Nortadex.Core.Extraction.FieldNormalizationService.Normalize(textRaw, fieldType);
-                v2 = normalized;
+                v2 = FieldNormalizationService.Normalize(textRaw, fieldType);
             }
             else
             {
@@ -159,8 +158,8 @@ public sealed class BenchmarkRunner : IDisposable
                     pdfPath, entry.Page, entry.X, entry.Y, entry.W, entry.H);
 
                 // Normalisation identique à V2 pour une comparaison équitable
-                var v1 = fieldType != Nortadex.Core.Models.FieldType.FreeText
-                    ? Nortadex.Core.Extraction.FieldNormalizationService.Normalize(v1Raw, fieldType)
+                var v1 = fieldType != FieldType.FreeText
+                    ? FieldNormalizationService.Normalize(v1Raw, fieldType)
                     : v1Raw;
 
                 sw1.Stop();
@@ -221,7 +220,7 @@ public sealed class BenchmarkRunner : IDisposable
         if (withV1.Count > 0)
         {
             report.AccuracyV1    = (double)withV1.Count(r => r.MatchV1!.Value) / withV1.Count;
-            report.MeanMsV1      = withV1.Average(r => (double)r.ProcessingMsV1);
+            report.MeanMsV1      = withV1.Average(r => r.ProcessingMsV1);
             report.AccuracyByFieldV1 = withV1
                 .GroupBy(r => r.FieldType)
                 .ToDictionary(g => g.Key, g => (double)g.Count(r => r.MatchV1!.Value) / g.Count());

@@ -240,7 +240,7 @@ namespace Nortadex.Core.PDF
 
             return profile.PageType switch
             {
-                PageType.NativePdfText  => [default(VariantType)],
+                PageType.NativePdfText  => [VariantType.Original],
                 PageType.CleanScan      => [VariantType.Original, VariantType.GrayscaleContrast, VariantType.LocalAdaptive, VariantType.AdaptiveBW],
                 PageType.DegradedScan   => [VariantType.MorphClean, VariantType.DenoiseSharp, VariantType.LocalAdaptive, VariantType.Deskew, VariantType.HighContrast],
                 PageType.PhotoLike      => [VariantType.Original, VariantType.GrayscaleContrast, VariantType.DenoiseSharp, VariantType.LocalAdaptive],

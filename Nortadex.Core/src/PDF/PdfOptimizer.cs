@@ -190,7 +190,6 @@ public static class PdfOptimizer
         int n = 0;
         int total = bmp.Width * bmp.Height;
         int step = Math.Max(1, total / 20_000); // échantillon d'environ 20 000 pixels
-        double avgDelta;
         for (int i = 0; i < total; i += step)
         {
             var px = bmp.GetPixel(i % bmp.Width, i / bmp.Width);
@@ -198,7 +197,7 @@ public static class PdfOptimizer
                         Math.Max(Math.Abs(px.Green - px.Blue), Math.Abs(px.Red - px.Blue)));
             n++;
         }
-        avgDelta = n > 0 ? (double)sumDelta / n : 0;
+        double avgDelta = n > 0 ? (double)sumDelta / n : 0;
         return n > 0 && avgDelta < GrayMaxChannelDelta;
     }
 

@@ -4,7 +4,7 @@ namespace Nortadex.Core.PDF;
 
 /// <summary>
 /// Compose du texte multi-lignes à partir de mots avec bounding boxes.
-/// Cœur du pipeline OCR ciblé (Selection Compilée v1 - Phase 1).
+/// Cœur du pipeline OCR ciblé.
 /// </summary>
 public static class ZoneTextComposer
 {

@@ -12,7 +12,7 @@ log=$(mktemp)
 dotnet test Nortadex.sln --no-build | tee "$log"
 
 data=$(mktemp -d)
-dotnet 003_NortadexServiceEndpoints/bin/Debug/net10.0/Nortadex.Service.dll \
+dotnet Nortadex.Service/bin/Debug/net10.0/Nortadex.Service.dll \
     --Nortadex:DataFolder="$data" --Nortadex:TessDataFolder="$NORTADEX_TESSDATA" > "$data/service.log" 2>&1 &
 service=$!
 trap 'kill $service 2>/dev/null || true' EXIT

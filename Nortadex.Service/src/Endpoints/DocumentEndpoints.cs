@@ -50,7 +50,7 @@ public static class DocumentEndpoints
             });
         });
 
-        group.MapPost("/import", async (HttpRequest request, DocumentRepository repo, ImportQueue queue, Core.PDF.PdfReader pdfReader) =>
+        group.MapPost("/import", async (HttpRequest request, DocumentRepository repo, ImportQueue queue, PdfReader pdfReader) =>
         {
             if (!request.HasFormContentType)
                 return Results.BadRequest("Content-Type doit être multipart/form-data");
@@ -187,8 +187,8 @@ public static class DocumentEndpoints
             int ph = Math.Max(1, Math.Min((int)(mh * fullBitmap.Height), fullBitmap.Height - py));
 
             using var cropped = new SKBitmap(pw, ph, false);
-            using (var g = new SKCanvas(cropped))
-                g.DrawBitmap(fullBitmap, new SKRectI(px, py, px + pw, py + ph), new SKRectI(0, 0, pw, ph));
+            using (var canvas = new SKCanvas(cropped))
+                canvas.DrawBitmap(fullBitmap, new SKRectI(px, py, px + pw, py + ph), new SKRectI(0, 0, pw, ph));
 
             using var image = SKImage.FromBitmap(cropped);
             using var data = image.Encode(SKEncodedImageFormat.Png, 100);
@@ -341,7 +341,7 @@ public static class DocumentEndpoints
         group.MapGet("/{id}/embed-ready", async (
             string id,
             DocumentRepository repo,
-            Microsoft.Extensions.Logging.ILoggerFactory lf,
+            ILoggerFactory loggerFactory,
             HttpContext ctx) =>
         {
             var doc = await repo.GetByIdAsync(id);
@@ -352,8 +352,8 @@ public static class DocumentEndpoints
 
             // Run the optimizer on a thread pool thread to avoid blocking
             // the request on long inputs.
-            var log = lf.CreateLogger("Nortadex.PdfOptimizer");
-            var res = await Task.Run(() => Core.PDF.PdfOptimizer.PrepareForEmbed(original, log));
+            var log = loggerFactory.CreateLogger("Nortadex.PdfOptimizer");
+            var res = await Task.Run(() => PdfOptimizer.PrepareForEmbed(original, log));
 
             // Build the response with diagnostic headers the client can use
             // to detect content changes.

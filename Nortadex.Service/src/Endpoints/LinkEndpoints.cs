@@ -4,7 +4,7 @@ using Nortadex.Core.Storage;
 namespace Nortadex.Service.Endpoints;
 
 /// <summary>
-/// API endpoints pour les liens cross-classeurs Excel → Documents (US-010, US-011).
+/// API endpoints pour les liens cross-classeurs Excel → Documents.
 /// </summary>
 public static class LinkEndpoints
 {

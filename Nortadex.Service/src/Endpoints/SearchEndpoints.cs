@@ -1,10 +1,11 @@
 using Nortadex.Core.Models;
 using Nortadex.Core.Search;
+using Nortadex.Core.Storage;
 
 namespace Nortadex.Service.Endpoints;
 
 /// <summary>
-/// API endpoints pour la recherche full-text multi-documents (US-002) et filtres additionnels (US-005).
+/// API endpoints pour la recherche full-text multi-documents et filtres additionnels.
 /// </summary>
 public static class SearchEndpoints
 {
@@ -39,7 +40,7 @@ public static class SearchEndpoints
         });
 
         // GET /api/search/fields?docId=&page=&type=
-        group.MapGet("/fields", async (string docId, int page, string type, Nortadex.Core.Storage.DocumentRepository repo) =>
+        group.MapGet("/fields", async (string docId, int page, string type, DocumentRepository repo) =>
         {
             // Unlike the search endpoint, an unknown type here is rejected with 400.
             if (!Enum.TryParse<FieldType>(type, ignoreCase: true, out var ft))

@@ -1435,8 +1435,8 @@ public sealed partial class ThisAddIn
                 var mb = bytes.Length / (1024 * 1024);
                 var r  = System.Windows.MessageBox.Show(
                     $"{fileName} fait {mb} Mo.\n\n" +
-                    $"L'intégrer dans le classeur va l'alourdir significativement.\n" +
-                    $"Continuer ?",
+                    "L'intégrer dans le classeur va l'alourdir significativement.\n" +
+                    "Continuer ?",
                     "Fichier volumineux",
                     System.Windows.MessageBoxButton.YesNo,
                     System.Windows.MessageBoxImage.Question);

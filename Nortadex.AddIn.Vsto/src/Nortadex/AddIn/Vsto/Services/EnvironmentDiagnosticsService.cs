@@ -65,7 +65,7 @@ namespace Nortadex.AddIn.Vsto.Services
         public static async Task<EnvironmentDiagnosticsReport> RunAsync(LocalApiClient api)
         {
             var report = new EnvironmentDiagnosticsReport();
-            AddinLogger.Log($"[DIAG] Startup diagnostics START");
+            AddinLogger.Log("[DIAG] Startup diagnostics START");
 
             // The checks always run in this order, and the network check comes last so the file
             // checks are done even if the service is slow to answer.

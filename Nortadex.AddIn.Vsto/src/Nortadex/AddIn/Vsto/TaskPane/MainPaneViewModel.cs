@@ -859,7 +859,7 @@ namespace Nortadex.AddIn.Vsto.TaskPane
             // Guard idempotence : une opération déjà en cours → on ignore la 2eme demande.
             if (IsBusy)
             {
-                AddinLogger.Info($"[UI] OCR ignored because busy=true");
+                AddinLogger.Info("[UI] OCR ignored because busy=true");
                 return null;
             }
 

@@ -502,15 +502,15 @@ public sealed partial class ThisAddIn
         };
         foreach (var exe in candidates)
         {
-            if (System.IO.File.Exists(exe))
+            if (File.Exists(exe))
             {
-                System.Diagnostics.Process.Start(exe,
+                Process.Start(exe,
                     $"/A \"page={page}\" \"{pdfPath}\"");
                 return;
             }
         }
         // Fallback: default PDF handler (page arg not supported)
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(pdfPath)
+        Process.Start(new ProcessStartInfo(pdfPath)
             { UseShellExecute = true });
     }
 
@@ -610,8 +610,8 @@ public sealed partial class ThisAddIn
             // text. A cell like "1,234.5" becomes 1234.5 whatever the user's locale is, and a
             // decimal comma with no dot, as in "1234,56", is read as the decimal mark.
             if (double.TryParse(System.Text.RegularExpressions.Regex.IsMatch(cell, @"^[^.]*,\d{1,2}$") ? cell.Replace(",", ".") : cell,
-                    System.Globalization.NumberStyles.Any,
-                    System.Globalization.CultureInfo.InvariantCulture, out var num))
+                    NumberStyles.Any,
+                    CultureInfo.InvariantCulture, out var num))
                 values[r, c] = num;
             else
             {
@@ -869,12 +869,12 @@ public sealed partial class ThisAddIn
         s = s.Replace("\u00A0", "").Replace("\u202F", "").Replace("€", "").Replace("$", "").Replace("£", "").Trim();
         // Essai format français : virgule = décimale
         if (double.TryParse(s.Replace(" ", "").Replace(",", "."),
-                System.Globalization.NumberStyles.Any,
-                System.Globalization.CultureInfo.InvariantCulture, out result)) return true;
+                NumberStyles.Any,
+                CultureInfo.InvariantCulture, out result)) return true;
         // Essai format anglophone : point = décimale
         if (double.TryParse(s,
-                System.Globalization.NumberStyles.Any,
-                System.Globalization.CultureInfo.InvariantCulture, out result)) return true;
+                NumberStyles.Any,
+                CultureInfo.InvariantCulture, out result)) return true;
         return false;
     }
 
@@ -1427,7 +1427,7 @@ public sealed partial class ThisAddIn
             var wb = Application.ActiveWorkbook;
             if (wb == null) return false;
 
-            var bytes = System.IO.File.ReadAllBytes(filePath);
+            var bytes = File.ReadAllBytes(filePath);
             // The confirmation threshold is 50 MiB, and the size shown is rounded down. For
             // example, 75,000,000 bytes shows as 71 Mo.
             if (bytes.Length > 50 * 1024 * 1024)

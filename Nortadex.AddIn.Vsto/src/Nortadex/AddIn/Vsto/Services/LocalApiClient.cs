@@ -27,7 +27,7 @@ namespace Nortadex.AddIn.Vsto.Services
                 Timeout = TimeSpan.FromSeconds(30)
             };
             _http.DefaultRequestHeaders.Add("X-Client", "Nortadex-AddIn/1.0");
-            _importHttp = new HttpClient { BaseAddress = new Uri(BaseUrl), Timeout = System.Threading.Timeout.InfiniteTimeSpan };
+            _importHttp = new HttpClient { BaseAddress = new Uri(BaseUrl), Timeout = Timeout.InfiniteTimeSpan };
             _importHttp.DefaultRequestHeaders.Add("X-Client", "Nortadex-AddIn/1.0");
         }
 
@@ -135,7 +135,7 @@ namespace Nortadex.AddIn.Vsto.Services
         }
 
         public async Task<byte[]> GetPageImageAsync(string documentId, int page, int dpi = 96,
-            System.Threading.CancellationToken ct = default)
+            CancellationToken ct = default)
         {
             try
             {
@@ -149,7 +149,7 @@ namespace Nortadex.AddIn.Vsto.Services
                     return await response.Content.ReadAsByteArrayAsync();
                 }
             }
-            catch (System.OperationCanceledException)
+            catch (OperationCanceledException)
             {
                 return null;
             }
@@ -224,7 +224,7 @@ namespace Nortadex.AddIn.Vsto.Services
             {
                 // Format invariant : les virgules décimales cassent le split de query string côté .NET
                 string url = string.Format(
-                    System.Globalization.CultureInfo.InvariantCulture,
+                    CultureInfo.InvariantCulture,
                     "/api/documents/{0}/pages/{1}/extract-text?x={2:F6}&y={3:F6}&w={4:F6}&h={5:F6}&profile={6}",
                     documentId, page, x, y, w, h, profile ?? "text");
                 string json = await _http.GetStringAsync(url);
@@ -247,7 +247,7 @@ namespace Nortadex.AddIn.Vsto.Services
             {
                 // Format invariant : évite les virgules décimales
                 string url = string.Format(
-                    System.Globalization.CultureInfo.InvariantCulture,
+                    CultureInfo.InvariantCulture,
                     "/api/documents/{0}/pages/{1}/extract-table?x={2:F6}&y={3:F6}&w={4:F6}&h={5:F6}",
                     documentId, page, x, y, w, h);
 
@@ -255,7 +255,7 @@ namespace Nortadex.AddIn.Vsto.Services
                 if (customColBoundaries != null)
                 {
                     string boundaries = string.Join(",",
-                        customColBoundaries.Select(v => v.ToString("F6", System.Globalization.CultureInfo.InvariantCulture)));
+                        customColBoundaries.Select(v => v.ToString("F6", CultureInfo.InvariantCulture)));
                     if (!string.IsNullOrEmpty(boundaries))
                         url += "&cols=" + boundaries;
                 }

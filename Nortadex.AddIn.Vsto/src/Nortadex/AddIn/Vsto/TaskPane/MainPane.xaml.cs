@@ -1360,8 +1360,8 @@ namespace Nortadex.AddIn.Vsto.TaskPane
             // "12" and 3.456 gives "3.46". Values beyond the long range would not survive the
             // cast.
             if (sum == Math.Floor(sum))
-                return ((long)sum).ToString(System.Globalization.CultureInfo.InvariantCulture);
-            return sum.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+                return ((long)sum).ToString(CultureInfo.InvariantCulture);
+            return sum.ToString("F2", CultureInfo.InvariantCulture);
         }
 
         /// <summary>

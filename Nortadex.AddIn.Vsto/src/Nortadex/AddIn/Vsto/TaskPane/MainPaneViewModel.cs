@@ -497,12 +497,12 @@ namespace Nortadex.AddIn.Vsto.TaskPane
             // Sans guard, les 2 imports s'executent en parallele et entrelacent leurs logs.
             if (IsBusy)
             {
-                AddinLogger.Info($"[UI] Import ignored because busy=true | {System.IO.Path.GetFileName(filePath)}");
+                AddinLogger.Info($"[UI] Import ignored because busy=true | {Path.GetFileName(filePath)}");
                 return;
             }
 
-            AddinLogger.Info($"[UI] Import START | {System.IO.Path.GetFileName(filePath)}");
-            SetBusy(true, $"Envoi de {System.IO.Path.GetFileName(filePath)}...");
+            AddinLogger.Info($"[UI] Import START | {Path.GetFileName(filePath)}");
+            SetBusy(true, $"Envoi de {Path.GetFileName(filePath)}...");
             try
             {
                 var response = await _api.ImportDocumentAsync(filePath);
@@ -531,7 +531,7 @@ namespace Nortadex.AddIn.Vsto.TaskPane
                 // ✅ Service = brouillon temporaire.
                 // Le classeur embarque immédiatement le PDF, puis le service supprime sa copie.
                 bool embedded = ThisAddIn.Instance?.EmbedPdfInWorkbook(
-                    response.Id, System.IO.Path.GetFileName(filePath), filePath) ?? false;
+                    response.Id, Path.GetFileName(filePath), filePath) ?? false;
 
                 if (embedded)
                 {
@@ -553,7 +553,7 @@ namespace Nortadex.AddIn.Vsto.TaskPane
                 // Rafraîchir l'affichage pour refléter l'état final
                 await RefreshDocumentsAsync();
 
-                AddinLogger.Info($"[UI] Import END success | {System.IO.Path.GetFileName(filePath)}");
+                AddinLogger.Info($"[UI] Import END success | {Path.GetFileName(filePath)}");
             }
             finally { SetBusy(false); }
         }
@@ -880,8 +880,8 @@ namespace Nortadex.AddIn.Vsto.TaskPane
             {
                 // A TaskCanceledException from the HTTP call is reported as a timeout, together
                 // with TimeoutException.
-                var isTimeout = ex is System.Threading.Tasks.TaskCanceledException ||
-                                ex is System.TimeoutException;
+                var isTimeout = ex is TaskCanceledException ||
+                                ex is TimeoutException;
                 AddinLogger.Error($"ExtractZoneText | timeout={isTimeout}", ex);
                 AddinLogger.Info($"[UI] OCR END fail | timeout={isTimeout}");
                 RunOnUi(() => ServiceStatus = isTimeout
@@ -897,7 +897,7 @@ namespace Nortadex.AddIn.Vsto.TaskPane
         /// </summary>
         public async Task<ExtractTableResultDto> ExtractTableAsync(
             int pageNumber, double x, double y, double w, double h,
-            System.Collections.Generic.IEnumerable<double> customColBoundaries = null)
+            IEnumerable<double> customColBoundaries = null)
         {
             if (_previewDocumentId == null) return null;
 

@@ -61,7 +61,7 @@ public static class AmountLineFilter
     {
         // A null separator array splits on any whitespace. RemoveEmptyEntries keeps runs of spaces
         // from producing empty tokens.
-        var tokens = rawLine.Split(default(char[]), System.StringSplitOptions.RemoveEmptyEntries);
+        var tokens = rawLine.Split(default(char[]), StringSplitOptions.RemoveEmptyEntries);
 
         if (tokens.Length == 0) return null;
 

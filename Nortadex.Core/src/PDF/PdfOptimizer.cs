@@ -86,7 +86,7 @@ public static class PdfOptimizer
             bool keepGraySupported = GrayJpegSupported();
             for (int i = 0; i < pageCount; i++)
             {
-                using var bmp = PDFtoImage.Conversion.ToImage(pdfBase64, i, null, opts);
+                using var bmp = Conversion.ToImage(pdfBase64, i, null, opts);
                 var outBmp = bmp;
                 bool isGray = false;
                 if (keepGraySupported && IsEffectivelyGray(bmp))
@@ -228,7 +228,7 @@ internal static class ImagePdfWriter
     {
         var ms = new MemoryStream();
         var offs = new List<long>();
-        void S(string s) { var b = System.Text.Encoding.ASCII.GetBytes(s); ms.Write(b, 0, b.Length); }
+        void S(string s) { var b = Encoding.ASCII.GetBytes(s); ms.Write(b, 0, b.Length); }
         void Obj(int id, Action body) { offs.Add(ms.Position); S($"{id} 0 obj\n"); body(); S("\nendobj\n"); }
 
         S("%PDF-1.4\n");
@@ -245,7 +245,7 @@ internal static class ImagePdfWriter
             var inv = CultureInfo.InvariantCulture;
             var pw = p.WPt.ToString("F2", inv); var ph = p.HPt.ToString("F2", inv);
             Obj(pid, () => S($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 {pw} {ph}] /Contents {ptid} 0 R /Resources << /XObject << /Im0 {iid} 0 R >> >> >>"));
-            var content = System.Text.Encoding.ASCII.GetBytes($"q {pw} 0 0 {ph} 0 0 cm /Im0 Do Q");
+            var content = Encoding.ASCII.GetBytes($"q {pw} 0 0 {ph} 0 0 cm /Im0 Do Q");
             Obj(ptid, () => { S($"<< /Length {content.Length} >>\nstream\n"); ms.Write(content, 0, content.Length); S("\nendstream"); });
             Obj(iid, () =>
             {

@@ -1184,8 +1184,8 @@ public sealed partial class ThisAddIn
             shapes.AddPicture(imagePath,
                 Microsoft.Office.Core.MsoTriState.msoFalse,
                 Microsoft.Office.Core.MsoTriState.msoCTrue,
-                Left: (float)cell.Left,
-                Top: (float)cell.Top,
+                Left: Convert.ToSingle(cell.Left),
+                Top: Convert.ToSingle(cell.Top),
                 Width: -1, Height: -1);
         }
         catch (Exception ex) { AddinLogger.LogException("InsertZoneImage", ex); }
